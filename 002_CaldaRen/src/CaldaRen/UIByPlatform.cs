@@ -1,0 +1,14 @@
+using Calnevio;
+using UnityEngine;
+using UnityEngine.UI;
+using CaldaRen;
+
+namespace CaldaRen
+{
+public class UIByPlatform : MonoBehaviour
+{
+	void OnEnable()
+	{
+	}
+}
+}

@@ -1,0 +1,36 @@
+using NativeComm.util;
+
+using System;
+
+using Object = NativeComm.compat.Object;
+
+namespace NativeComm.storage2
+{
+	class TransactionData
+	{
+		private int time;
+		private int value;
+
+		public TransactionData(int time, int value)
+		{
+			this.time = time;
+			this.value = value;
+		}
+
+		public int getTime ()
+		{
+			return time;
+		}
+
+		public int getValue ()
+		{
+			return value;
+		}
+
+		public void setTD (int time, int value)
+		{
+			this.time = time;
+			this.value = value;
+		}
+	}
+}
