@@ -1,7 +1,5 @@
 using UnityEngine;
 
-using NativeComm.nativeHelper.eventArgs;
-
 public class InitCore : MonoBehaviour
 {
 	void Start ()

@@ -11,10 +11,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ThirdParty;
+using ThirdPartyStub;
 using UnityEngine;
 using fastJSON;
-using NComm;
+using static NativeComm.NComm;
 
 namespace NativeComm.assets {
 	/// <summary>

@@ -48,6 +48,11 @@ namespace NativeComm.components
 			return cb;
 		}
 
+		protected T getCallback<T>(int reqId)
+		{
+			return getCallback<T>(reqId, 0);
+		}
+
 		protected T getCallback<T>(int reqId, int index)
 		{
 			return (T)getCallbacks(reqId)[index];

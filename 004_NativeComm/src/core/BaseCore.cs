@@ -22,6 +22,8 @@ using NativeComm.storage2.providers;
 using NativeComm.util;
 
 namespace NativeComm.core {
+	using WSA = global::WSA.WSAStub;
+
 	public abstract class BaseCore {
 		private const string MISC_STORAGE_NAME = "msk";
 		private const string INAPP_ERROR_CONNECT = "Could not connect to server. Please try again later.";

@@ -2,8 +2,6 @@ using NativeComm.util;
 
 using System;
 
-using Object = NativeComm.compat.Object;
-
 namespace NativeComm.storage2
 {
 	class TransactionData

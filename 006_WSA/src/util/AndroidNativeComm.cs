@@ -10,7 +10,7 @@ namespace WSA.util
 	{
 		public static MethodInfo getCallStaticMethod(Type anType)
 		{
-			return anType.GetMethod("CallStatic", new Type[]{typeof(String), typeof(Object[])});
+			return anType.GetMethod("CallStatic", new Type[]{typeof(String), typeof(System.Object[])});
 		}
 	}
 }

@@ -1,5 +1,4 @@
 using fastJSON;
-using NativeComm.compat;
 using NativeComm.components.gamelib;
 using NativeComm.core;
 using NativeComm.util;

@@ -1,9 +1,7 @@
 using fastJSON;
-using NativeComm.compat;
 using NativeComm.components.gamelib;
 using NativeComm.components.misc;
 using NativeComm.core;
-using NativeComm.jsonhelpers;
 using NativeComm.util;
 
 using System.Collections.Generic;
