@@ -139,4 +139,15 @@ public class RemoteTests
 		Assert.True(StandInEngine.runUntil(() => h.disconnected.Count == 2));
 		Assert.Equal(h.connected[1], h.disconnected[1]);
 	}
+
+	[Fact]
+	public void aClientThatStaysSilentIsDroppedAfterThePingTimeout()
+	{
+		using Host h = new Host(1);
+		using TcpClient silent = new TcpClient("127.0.0.1", h.info().port);
+		// the handshake alone: version command, protocol version 1; then no pings
+		silent.GetStream().Write(new byte[] { 1, 1 });
+		Assert.True(StandInEngine.runUntil(() => h.disconnected.Count == 1, 20));
+		Assert.Equal(h.connected, h.disconnected);
+	}
 }
