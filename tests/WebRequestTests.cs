@@ -44,7 +44,8 @@ public class WebRequestTests
 	[Fact]
 	public void aMissingFileGivesTheErrorText()
 	{
-		Assert.Contains("nothing-here", request(cb => GCore.get().wwwRequest("file:///tmp/nothing-here", null, null, cb)).error);
+		string url = new Uri(Path.Combine(Path.GetTempPath(), "nothing-here-" + Guid.NewGuid())).AbsoluteUri;
+		Assert.Contains("nothing-here", request(cb => GCore.get().wwwRequest(url, null, null, cb)).error);
 	}
 
 	// Answers each request on 127.0.0.1 with its method, Content-Type, X-Key and body; /missing gets 404.
