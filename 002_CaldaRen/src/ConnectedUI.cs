@@ -2,8 +2,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using Rewired;
 using NativeComm.remote;
-using NativeComm.remote.eventArgs;
-using CalnevioRemote;
 
 public class ConnectedUI: MonoBehaviour 
 {

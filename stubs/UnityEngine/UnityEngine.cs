@@ -199,6 +199,10 @@ namespace UnityEngine
 				{
 					Destroy(c);
 				}
+				foreach (Transform child in go.transform.children.ToArray())
+				{
+					Destroy(child.gameObject);
+				}
 				go.destroyed = true;
 				StandInEngine.objects.Remove(go);
 				return;
@@ -257,7 +261,7 @@ namespace UnityEngine
 			MonoBehaviour b = c as MonoBehaviour;
 			if (b != null && activeInHierarchy)
 			{
-				b.callMessage("Awake");
+				b.awake();
 				b.callMessage("OnEnable");
 			}
 			return c;
@@ -287,6 +291,11 @@ namespace UnityEngine
 				MonoBehaviour b = c as MonoBehaviour;
 				if (b != null && b.enabled)
 				{
+					// As in Unity, a script added while its object was inactive wakes when it is first activated.
+					if (value)
+					{
+						b.awake();
+					}
 					b.callMessage(value ? "OnEnable" : "OnDisable");
 				}
 			}
@@ -313,11 +322,76 @@ namespace UnityEngine
 		{
 			return gameObject.GetComponent<T>();
 		}
+
+		public T GetComponentInChildren<T>(bool includeInactive = false)
+		{
+			T[] found = GetComponentsInChildren<T>(includeInactive);
+			return found.Length > 0 ? found[0] : default(T);
+		}
+
+		/// <summary>The components of this object and its children, depth first.</summary>
+		public T[] GetComponentsInChildren<T>(bool includeInactive = false)
+		{
+			List<T> found = new List<T>();
+			if (includeInactive || gameObject.activeInHierarchy)
+			{
+				found.AddRange(gameObject.components.FindAll(c => c is T).ConvertAll(c => (T)(object)c));
+			}
+			foreach (Transform child in transform.children)
+			{
+				found.AddRange(child.GetComponentsInChildren<T>(includeInactive));
+			}
+			return found.ToArray();
+		}
 	}
 
 	public class Transform : Component
 	{
-		public Transform parent { get; set; }
+		private Transform parentTransform;
+		internal readonly List<Transform> children = new List<Transform>();
+
+		public Transform parent
+		{
+			get { return parentTransform; }
+			set { SetParent(value, true); }
+		}
+
+		/// <summary>Positions are kept as given, in world space.</summary>
+		public Vector3 position { get; set; }
+		public Quaternion localRotation { get; set; }
+
+		public Quaternion rotation
+		{
+			get { return parent == null ? localRotation : Quaternion.Euler(parent.rotation.eulerAngles + localRotation.eulerAngles); }
+			set { localRotation = parent == null ? value : Quaternion.Euler(value.eulerAngles - parent.rotation.eulerAngles); }
+		}
+
+		public void SetParent(Transform p, bool worldPositionStays)
+		{
+			Quaternion r = rotation;
+			if (parentTransform != null)
+			{
+				parentTransform.children.Remove(this);
+			}
+			parentTransform = p;
+			if (p != null)
+			{
+				p.children.Add(this);
+			}
+			if (worldPositionStays)
+			{
+				rotation = r;
+			}
+		}
+
+		/// <summary>Turns to face the target: yaw about y, then pitch about x.</summary>
+		public void LookAt(Transform target)
+		{
+			Vector3 d = target.position - position;
+			float yaw = (float)(Math.Atan2(d.x, d.z) * 180 / Math.PI);
+			float pitch = (float)(-Math.Atan2(d.y, Math.Sqrt(d.x * d.x + d.z * d.z)) * 180 / Math.PI);
+			rotation = Quaternion.Euler(new Vector3(pitch, yaw, 0f));
+		}
 	}
 
 	public class Behaviour : Component
@@ -354,7 +428,17 @@ namespace UnityEngine
 	public class MonoBehaviour : Behaviour
 	{
 		internal bool started;
+		private bool awoken;
 		private readonly List<Coroutine> coroutines = new List<Coroutine>();
+
+		internal void awake()
+		{
+			if (!awoken)
+			{
+				awoken = true;
+				callMessage("Awake");
+			}
+		}
 
 		internal void callMessage(string message, params object[] args)
 		{

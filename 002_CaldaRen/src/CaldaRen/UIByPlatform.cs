@@ -1,4 +1,3 @@
-using Calnevio;
 using UnityEngine;
 using UnityEngine.UI;
 using CaldaRen;

@@ -4,9 +4,6 @@ using System.Collections.Generic;
 using System.Collections;
 using CaldaRen;
 using NativeComm.remote;
-using NativeComm.remote.eventArgs;
-
-using Calnevio;
 
 namespace CaldaRen
 {

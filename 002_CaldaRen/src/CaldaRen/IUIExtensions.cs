@@ -1,0 +1,45 @@
+namespace CaldaRen
+{
+// The screens that the game's files name.
+public enum ScreenID
+{
+	MainHome,
+	Options,
+	MoreGames,
+	RemoveAds,
+	ConnectPopup,
+	ConnectUI,
+	LobbyUI,
+	InGameUI,
+	Paused,
+	SingleplayerUI,
+	MultiplayerUI,
+	Remote_MainUI,
+	Remote_ConnectedUI,
+	Remote_DisconnectUI,
+	Remote_DisconnectedUI
+}
+
+public enum ScreenFlags
+{
+	None,
+	RememberPrevious
+}
+
+public enum UIInputMode
+{
+	Pointer,
+	Controller
+}
+
+// What the game adds to the UI controller: its buttons, toggles, transitions and back key.
+public interface IUIExtensions
+{
+	void DidPressButton(ScreenID sid, string sender);
+	bool ToggleButtonStatus(ScreenID sid, string sender);
+	void DidTransitionToScreen(UIScreen newCurrent, ScreenID fromScreenID);
+	void HandleBackButton();
+	bool ScreenNeedsAdsBanner(ScreenID sid);
+	void InputModeChanged(UIInputMode newInputMode);
+}
+}

@@ -1,0 +1,13 @@
+using UnityEngine;
+
+// The game's UI that carries the players' labels.
+public class GamePlayUI : MonoBehaviour
+{
+	public PlayerUI CreatePlayerUI(Player player)
+	{
+		var ui = new GameObject(player.NameIDE + " UI").AddComponent<PlayerUI>();
+		ui.player = player;
+		ui.AttachToPlayer(false);
+		return ui;
+	}
+}

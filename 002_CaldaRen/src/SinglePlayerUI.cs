@@ -1,0 +1,14 @@
+using UnityEngine;
+
+// The single-player screen.
+public class SinglePlayerUI : MonoBehaviour
+{
+	// takes the game's players off the arena
+	public void Deactivate(bool placeToCoffin)
+	{
+		foreach (Player p in GameController.instance.players.ps)
+		{
+			p.Deactivate(placeToCoffin);
+		}
+	}
+}
