@@ -252,7 +252,7 @@ namespace NativeComm.fb
 			form.AddField("u", misc.getFBUserProfile().id);
 		
 			core.wwwRequest(REQUESTS_URL, form, (data, error) => {
-				if (error != null && data.Length > 0) {
+				if (error == null && data.Length > 0) {
 					cb(true);
 				} else {
 					cb(false);

@@ -108,7 +108,7 @@ namespace WSA.util
                             byte[] plainTextBytes = new byte[cipherTextBytes.Length];
 
                             // Start decrypting.
-                            int decryptedByteCount = cryptoStream.Read(plainTextBytes, 0, plainTextBytes.Length);
+                            int decryptedByteCount = cryptoStream.ReadAtLeast(plainTextBytes, plainTextBytes.Length, false);
 
                             // Convert decrypted data into a string. 
                             // Let us assume that the original plaintext string was UTF8-encoded.
