@@ -1,0 +1,190 @@
+using System.Collections.Generic;
+using fastJSON;
+using NativeComm.components;
+using NativeComm.components.gamelib;
+using NativeComm.components.misc;
+using NativeComm.components.store;
+using NativeComm.util;
+using Xunit;
+
+public class LibraryNativeTests : LibCore
+{
+	[Fact]
+	public void socialNetworkLoginRequestsAndBufferedEventsWorkWithThePlatformsReplies()
+	{
+		freshData();
+		Wire m = Wire.on(getMisc());
+		// An ask-login that comes before any listener waits in Misc.
+		reply(4, 9, 0, 5);
+		// This platform has the social network (the editor has not).
+		m.answer = (cmd, r) => {
+			if (cmd == 4)
+			{
+				reply(4, 5, r, 0, 0, "{'f':1}");
+			}
+			return cmd == 4;
+		};
+		try
+		{
+			start();
+		}
+		finally
+		{
+			m.answer = null;
+		}
+		var seen = new List<string>();
+		setFBLoginCB(d => seen.Add("login " + d.userName), () => seen.Add("ask"));
+		Assert.Equal("2 0 null", m.last(13));
+		reply(4, 9, 0, 2, 1, "{'a':'app','u':'u1','p':['user_friends'],'t':'tok','n':'Ann'}");
+		reply(4, 9, 0, 6, 0, "{'l':[{'i':'r1','d':'gift','n':'Bob','fi':'f1'}]}");
+		reply(4, 9, 0, 10, 0, "{'r':'gift,life'}");
+		Assert.Equal(new[] { "login Ann" }, seen);
+
+		// Released: the ask-login, then the requests (their ids deleted), then the completed ones.
+		getFBRequestManager().setOnRequestCB(getMiscStorage(), r => seen.Add("request " + r.fromName),
+			done => seen.Add("done " + string.Join("+", done)), data => false, null);
+		suppressFBAskLoginAndRequestData(false);
+		Assert.Equal(new[] { "login Ann", "ask", "request Bob", "done gift+life" }, seen);
+		Assert.Equal("7 0 {'l':['r1']}", m.last(13));
+
+		int n = m.sent.Count;
+		fbLogin(true, false);
+		Assert.Equal(n, m.sent.Count);
+		fbLogin(false, true);
+		Assert.Equal("3 1 {'p':1}", m.last(13));
+		bool? shared = null, invited = null;
+		fbShare("http://127.0.0.1/s", s => shared = s);
+		Assert.Equal("4 0 {'u':'http://127.0.0.1/s'}", m.last(13));
+		reply(4, 9, m.req(13), 4, 1);
+		fbInvite("Come", "Play", s => invited = s);
+		Assert.Equal("1 0 {'t':'Come','m':'Play','f':1}", m.last(13));
+		reply(4, 9, m.req(13), 1, 1, "{'r':'q1','l':['f2']}");
+		Assert.True(shared);
+		Assert.True(invited);
+		fbLogout(false, false);
+		Assert.Equal("3 2 null", m.last(13));
+	}
+
+	[Fact]
+	public void nativeMiscCommandsReachTheNativeLayerAndRepliesTheirCallbacks()
+	{
+		Misc m = getMisc();
+		Wire w = Wire.on(m);
+		bool? ok = null;
+		showAlert("T", "M", "OK", null, b => ok = b);
+		Assert.Equal("0 0 {'t':'T','m':'M','o':'OK'}", w.last(2));
+		reply(4, 3, w.req(2), 1);
+		Assert.True(ok);
+		string generic = null;
+		setGenericAlertCB((t, msg, b) => generic = t + msg);
+		int n = w.sent.Count;
+		showAlert("A", "B", "OK", null, b => { });
+		Assert.Equal("AB", generic);
+		Assert.Equal(n, w.sent.Count);
+
+		showToast("hi");
+		Assert.Equal("0 0 {'t':'hi'}", w.last(5));
+		openUrl("http://127.0.0.1/x");
+		Assert.Equal("0 0 {'u':'http://127.0.0.1/x'}", w.last(7));
+		m.scheduleNotification("t", "d", null, 60, 3600);
+		Assert.Equal("60 3600 {'t':'t','d':'d'}", w.last(8));
+		m.stopNotification();
+		Assert.Equal("0 0 null", w.last(9));
+		m.vibrate(100, 50, 200, Misc.VIBRATE_TYPE_HEAVY);
+		Assert.Equal("100 50 {'v':200,'t':3}", w.last(16));
+
+		string ver = null;
+		getPackageVersion(v => ver = v);
+		Assert.Equal("$BONR", ver);
+		object bin = null, text = null;
+		m.loadAssetData("a.bin", false, o => bin = o);
+		reply(4, 7, w.req(10), 0, 0, "{'d':'AQID'}");
+		m.loadAssetData("a.txt", true, o => text = o);
+		Assert.Equal("1 0 {'n':'a.txt'}", w.last(10));
+		reply(4, 7, w.req(10), 1, 0, "{'d':'AQID'}");
+		Assert.Equal(new byte[] { 1, 2, 3 }, bin);
+		Assert.Equal("AQID", text);
+		int progress = 0;
+		string path = null;
+		m.loadOnDemandAsset("lvl2", false, p => progress = p, (p, e) => path = p + e);
+		reply(4, 8, w.req(11), 1, 40);
+		reply(4, 8, w.req(11), 0, 0, "{'p':'/odr/lvl2'}");
+		Assert.Equal("40 /odr/lvl2", progress + " " + path);
+
+		// Activity events nest: the callback hears only the outer start and stop.
+		var act = new List<bool>();
+		setActivityCallback(act.Add);
+		foreach (int a in new[] { 1, 1, 0, 0, 0, 1, 0 })
+		{
+			reply(4, 2, 0, a);
+		}
+		Assert.Equal(new[] { true, false, true, false }, act);
+	}
+
+	[Fact]
+	public void adsReportAvailabilityAndShowEachLoadedAdOnce()
+	{
+		Ads ads = getAds();
+		Wire w = Wire.on(ads);
+		bool? available = null;
+		ads.rewardAdsAvailable(b => available = b);
+		Assert.False(available);
+		var seen = new List<string>();
+		ads.setIntAdShowCB(s => seen.Add("shown " + s));
+		ads.setRewardAdShowCB((s, done) => seen.Add("rewarded " + s + done));
+		ads.setRewardAdLoadedCB(s => seen.Add("loaded " + s));
+		ads.loadInterstitial();
+		reply(5, 1, 0, 1);
+		Assert.True(ads.showInterstitial());
+		Assert.False(ads.showInterstitial());
+		reply(5, 2, 0, 1);
+		ads.loadReward();
+		reply(5, 3, 0, 1);
+		int n = w.sent.Count;
+		ads.loadReward();
+		Assert.Equal(n, w.sent.Count);
+		Assert.True(ads.showReward());
+		Assert.False(ads.showReward());
+		reply(5, 4, 0, 1, 1);
+		Assert.Equal(new[] { "shown True", "loaded True", "loaded True", "rewarded TrueTrue" }, seen);
+		Assert.Equal(new[] { 7, 3, 4, 5, 6 }, w.sent.ConvertAll(s => (int)s[0]));
+	}
+
+	[Fact]
+	public void socialShareCarriesTitleMarketInfoPositionsAndSize()
+	{
+		Wire w = Wire.on(getSocial());
+		getSocial().share("Play!", new MarketInfo(1, "proto", "123"), 1, 2, 3, 4, 5, 6);
+		Assert.Equal("0 0 {'ti':'Play!','ox':1,'oy':2,'oxl':3,'oyl':4,'ow':5,'oh':6,'mt':1,'mp':'proto','mi':'123'}", w.last(1));
+	}
+
+	static Dictionary<string, object> parse(string json)
+	{
+		return (Dictionary<string, object>)JSON.Instance.Parse(json.Replace('\'', '"'));
+	}
+
+	[Fact]
+	public void componentsReadTheNativeReplies()
+	{
+		var s = new Score(parse("{'s':1337,'r':2,'p':12,'u':'Ann','i':'a1','pu':'http://x'}"));
+		Assert.Equal("1337 2 12 Ann a1 http://x", $"{s.score} {s.rank} {s.percent} {s.userName} {s.userId} {s.userPicUrl}");
+		var a = new Achievement(parse("{'i':'id1','p':40,'s':1}"));
+		Assert.Equal("id1 40 True -- False", $"{a.id} {a.getProgress()} {a.isSecret} {a.xp} {a.canLoadImage()}");
+		var u = new UserInfo(parse("{'i':'u1','n':'Ann','p':'AQID','u':'http://p'}"));
+		Assert.Equal("u1 Ann 3 http://p", $"{u.id} {u.name} {u.photo.Length} {u.photoUrl}");
+		var p = new StoreProduct(parse("{'i':'p1','p':'$1','t':'T','d':'D','y':2}"));
+		Assert.Equal("p1 $1 T D 2", $"{p.productId} {p.price} {p.title} {p.desc} {p.type}");
+		var failed = new StoreTransaction(parse("{'s':2}"));
+		var restored = new StoreTransaction(parse("{'s':3,'i':'p1','c':'c1'}"));
+		Assert.Equal("2  3 p1 c1", $"{failed.state} {failed.productId} {restored.state} {restored.productId} {restored.containerId}");
+		var g = new TBGameInfo(parse("{'i':'g1','p':[{'i':'a','lu':100,'s':1}],'hd':1,'cd':50,'cp':{'i':'a','lu':100,'s':1},'s':2,'n':1}"));
+		Assert.Equal("g1 True 2 True a 1 50", $"{g.gameId} {g.hasMatchData} {g.status} {g.isNudgeAvailable} {g.participants[0].playerId} {g.getParticipantsStatus()[0]} {(g.getLastUpdate() - g.creationDate).TotalSeconds}");
+		var f = new FBLoginData(true, parse("{'a':'app','u':'u1','p':['publish_actions'],'t':'tok','d':1}"));
+		var fe = new FBLoginData(false, parse("{'e':'denied'}"));
+		Assert.Equal("True True False True denied True", $"{f.isLoginOK()} {f.hasPublishPerm()} {f.hasFriendsPerm()} {f.isDiverted} {fe.error} {fe.hasLoginError()}");
+		var mi = new MarketInfo(parse("{'mt':7,'mp':'pkg','mo':'o'}"));
+		var back = new Dictionary<string, object>();
+		mi.export(back);
+		Assert.Equal("7 pkg o", $"{back["mt"]} {back["mp"]} {back["mo"]}");
+	}
+}
