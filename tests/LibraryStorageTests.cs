@@ -83,6 +83,13 @@ public class LibraryStorageTests : LibCore
 		st.setUser(new UserInfo("a/b;c", "Ann", null));
 		until(() => log.Contains("updated True"));
 		Assert.Equal(5, st.get("gold", 0));
+		// Without cloud sync, a storage that is not legacy only swaps its user.
+		LibraryStorageTests plain = new LibraryStorageTests();
+		CloudStorage2 st2 = plain.initCloudStorage("c", "secretpw", false);
+		plain.start();
+		st2.setUser(new UserInfo("a/b;c", "Ann", null));
+		// No load under way: values set now stay.
+		Assert.Equal(1, st2.set("k", 1).get("k", 0));
 	}
 
 	// Storage2 with each finished save recorded as "[forced ]written".

@@ -65,6 +65,48 @@ public class LibraryStoreTests : LibCore
 		Assert.True(av);
 	}
 
+	[Fact]
+	public void rateFollowsTheNativePromptOrThePackageVersion()
+	{
+		freshData();
+		start();
+		LibraryStoreTests native = new LibraryStoreTests();
+		native.start();
+		Wire m = Wire.on(getMisc()), s = Wire.on(getStore());
+		string answer = "1,1,null";
+		m.answer = (cmd, r) => {
+			if (cmd == 14)
+			{
+				string[] a = answer.Split(',');
+				reply(4, 10, r, int.Parse(a[0]), int.Parse(a[1]), a[2]);
+			}
+			return cmd == 14;
+		};
+		try
+		{
+			bool? av = null;
+			native.isRateAvailable(a => av = a);
+			Assert.True(av);
+			native.rate(new MarketInfo(2, "com.x.game"));
+			Assert.Equal("0 0 {'mt':2,'mp':'com.x.game'}", m.last(15));
+			Assert.Null(s.last(1));
+
+			// Not native: offered once per package version ("$BONR" on the editor).
+			answer = "0,0,{'m':1}";
+			isRateAvailable(a => av = a);
+			Assert.True(av);
+			rate(new MarketInfo(2, "com.x.game"));
+			Assert.NotNull(s.last(1));
+			Assert.Equal("$BONR", getMiscStorage().get("__rtd_v", (object)null));
+			isRateAvailable(a => av = a);
+			Assert.False(av);
+		}
+		finally
+		{
+			m.answer = null;
+		}
+	}
+
 	// A core built for another platform; its store variant comes from the platform's answer.
 	static LibraryStoreTests onPlatform(RuntimePlatform p, int storeVariant)
 	{
