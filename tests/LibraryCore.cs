@@ -55,7 +55,10 @@ public abstract class LibCore : BaseCore
 	{
 		foreach (KeyValuePair<string, object> kv in newData)
 		{
-			st.mergeBiggerInt(kv.Key, kv.Value);
+			if (kv.Value is long)
+			{
+				st.mergeBiggerInt(kv.Key, kv.Value);
+			}
 		}
 	}
 

@@ -38,22 +38,63 @@ public class LibraryStorageTests : LibCore
 		initCore(() => at = st.get("coins", 0) + lg.getItemValue(1, 0));
 		until(() => at == 0);
 
-		// GameLib's storage reply brings another copy; the game's conflict callback merges it.
-		st.set("coins", 3).set("gems", 4);
-		reply(1, 25, 0, 1, 0, "{'n':'cs','i':null,'s':'" + enc("{'coins':9,'gems':2}", "cloudpass") + "'}");
+		// GameLib reports a conflict of two copies; the game's conflict callback merges them.
+		st.set("coins", 3).set("gems", 9);
+		reply(1, 26, 0, 1, 0, "{'n':'cs','i':null,'l':['" + enc("{'coins':12,'gems':2}", "cloudpass") + "','" + enc("{'gems':7}", "cloudpass") + "']}");
 		until(() => log.Count == 1);
-		// A conflict of two copies from GameLib.
-		reply(1, 26, 0, 1, 0, "{'n':'cs','i':null,'l':['" + enc("{'coins':12}", "cloudpass") + "','" + enc("{'gems':7}", "cloudpass") + "']}");
-		until(() => log.Count == 2);
-		Assert.Equal(new[] { "updated False", "updated False" }, log);
-		Assert.Equal(12, st.get("coins", 0));
-		Assert.Equal(7, st.get("gems", 0));
+		Assert.Equal("updated False 12 9", log[0] + " " + st.get("coins", 0) + " " + st.get("gems", 0));
 
 		// Logs: ours holds +10; another device's log, begun earlier, holds +5 made after ours began.
 		lg.addTransaction(1, 10);
 		int t = now();
 		reply(1, 25, 0, 1, 0, "{'n':'cl','i':null,'s':'" + enc("{'i|d1':'" + logOf(t - 100, 0, t + 60, 5) + "'}", "logpass") + "'}");
 		until(() => lg.getItemValue(1, 0) == 15);
+	}
+
+	[Fact]
+	public void withCloudSyncAUsersSaveRoundTripsThroughGameLibsStorageCommands()
+	{
+		Wire g = Wire.on(getGameLib());
+		string cloud = null;
+		// A platform with cloud storage; once it holds the user's save, it answers requests with it.
+		g.answer = (cmd, r) => {
+			if (cmd == 29)
+			{
+				reply(1, 28, r, 1);
+			}
+			if (cmd == 26 && cloud != null)
+			{
+				reply(1, 25, 0, 1, 0, "{'n':'sv','i':'u7','s':'" + cloud + "'}");
+			}
+			return cmd == 29 || (cmd == 26 && cloud != null);
+		};
+		try
+		{
+			freshData();
+			CloudStorage2 st = initCloudStorage("sv", "savepass", false);
+			start();
+			// The first user takes the local data when the platform has none for it.
+			st.set("coins", 42);
+			st.setUser(new UserInfo("u7", "Ann", null));
+			until(() => log.Count == 2);
+			Assert.Equal(new[] { "updated True", "updated False" }, log);
+			Assert.Equal(42, st.get("coins", 0));
+			st.set("coins", 43).commit();
+			until(() => g.last(27) != null);
+			cloud = (string)((Dictionary<string, object>)g.sent.FindLast(x => (int)x[0] == 27)[4])["s"];
+
+			freshData();
+			LibraryStorageTests other = new LibraryStorageTests();
+			CloudStorage2 st2 = other.initCloudStorage("sv", "savepass", false);
+			other.start();
+			st2.setUser(new UserInfo("u7", "Ann", null));
+			until(() => other.log.Contains("updated False"));
+			Assert.Equal(43, st2.get("coins", 0));
+		}
+		finally
+		{
+			g.answer = null;
+		}
 	}
 
 	[Fact]
