@@ -180,7 +180,7 @@ public class LibraryStorageTests : LibCore
 		until(() => p.saves.Count >= 6 && p.saves[p.saves.Count - 1] == "True");
 		Assert.Equal(new[] { "True", "False", "False" }, p.saves.GetRange(0, 3));
 		Assert.Equal(6, p.saves.Count);
-		Assert.Contains("forced True", p.saves);
+		Assert.Single(p.saves, x => x.StartsWith("forced"));
 	}
 
 	static string enc(string json, string pass)
