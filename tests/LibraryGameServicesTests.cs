@@ -94,11 +94,14 @@ public class LibraryGameServicesTests : LibCore
 	}
 
 	[Fact]
-	public void pendingShowsFailWithAFailedSignInAndOpenAfterASuccessfulOne()
+	public void forcedUserChangesAlertAndPendingShowsFollowTheNextSignIn()
 	{
 		LibraryGameServicesTests c = signedIn();
-		c.gamesServicesLogout();
-		reply(1, 1, 0, 3);
+		Wire m = Wire.on(c.getMisc());
+		reply(1, 1, 0, 1, 1, "{'i':'x2','n':'Bob'}");
+		Assert.Equal("0 0 {'t':'Signed In','m':'Bob signed in.','o':'OK'}", m.last(2));
+		reply(1, 1, 0, 3, 1);
+		Assert.Equal("0 0 {'t':'Signed Out','m':'Bob signed out.','o':'OK'}", m.last(2));
 		gl.answer = (cmd, r) => {
 			if (cmd == 2)
 			{
