@@ -28,7 +28,7 @@ public class LibraryStorageTests : LibCore
 	}
 
 	[Fact]
-	public void cloudSaveWaitsForItsLoadMergesGameLibDataAndKeepsTransactionLogs()
+	public void cloudSaveWaitsForItsLoadMergesConflictsAndTransactionLogs()
 	{
 		freshData();
 		CloudStorage2 st = initCloudStorage("cs", "cloudpass", false);
