@@ -108,7 +108,12 @@ namespace WSA.util
                             byte[] plainTextBytes = new byte[cipherTextBytes.Length];
 
                             // Start decrypting.
-                            int decryptedByteCount = cryptoStream.ReadAtLeast(plainTextBytes, plainTextBytes.Length, false);
+                            // A single Read may return only part of the text, so read until the end.
+                            int decryptedByteCount = 0, read;
+                            while ((read = cryptoStream.Read(plainTextBytes, decryptedByteCount, plainTextBytes.Length - decryptedByteCount)) > 0)
+                            {
+                                decryptedByteCount += read;
+                            }
 
                             // Convert decrypted data into a string. 
                             // Let us assume that the original plaintext string was UTF8-encoded.
