@@ -181,11 +181,6 @@ namespace UnityEngine
 			return null;
 		}
 
-		public static T FindObjectOfType<T>() where T : Object
-		{
-			return (T)FindObjectOfType(typeof(T));
-		}
-
 		public static void Destroy(Object obj)
 		{
 			if (obj == null)
@@ -717,11 +712,6 @@ namespace UnityEngine
 		public static bool isConsolePlatform
 		{
 			get { return false; }
-		}
-
-		public static bool isEditor
-		{
-			get { return platform == RuntimePlatform.LinuxEditor || platform == RuntimePlatform.WindowsEditor || platform == RuntimePlatform.OSXEditor; }
 		}
 
 		/// <summary>The UNITY_PERSISTENT_DATA_PATH setting, by default PersistentData in the working folder.</summary>
