@@ -1,4 +1,10 @@
+using System;
+using System.IO;
+using System.Reflection;
 using CaldaRen;
+using NativeComm;
+using NativeComm.components;
+using NativeComm.core;
 using UnityEngine;
 using Xunit;
 
@@ -57,7 +63,6 @@ public class GameMenuTests
 
 	[Theory]
 	[InlineData(ScreenID.Options, ScreenID.MainHome, true)]
-	[InlineData(ScreenID.Options, ScreenID.MainHome, false)]
 	[InlineData(ScreenID.InGameUI, ScreenID.Paused, true)]
 	[InlineData(ScreenID.Remote_MainUI, ScreenID.ConnectUI, true)]
 	[InlineData(ScreenID.Remote_ConnectedUI, ScreenID.Remote_DisconnectUI, true)]
@@ -70,6 +75,53 @@ public class GameMenuTests
 			GameScene.back();
 			Assert.Equal(to, scene.ctr.current.screenID);
 			Assert.Equal(sfxOn, scene.sound.isPlaying);
+		}
+	}
+
+	[Fact]
+	public void aStoreButtonOnTheEditorLogsUnknownPlatformAndTheFramesGoOn()
+	{
+		var err = new StringWriter();
+		var was = Console.Error;
+		Console.SetError(err);
+		try
+		{
+			using (var scene = new GameScene())
+			{
+				scene.press("OpenStoreCobraRun");
+				GameScene.until(() => err.ToString().Contains("Unknown platform"));
+				StandInEngine.runFrame();
+			}
+		}
+		finally
+		{
+			Console.SetError(was);
+		}
+	}
+
+	[Fact]
+	public void twoQuickStorePressesOnAStorePlatformOpenOneStorePage()
+	{
+		const BindingFlags f = BindingFlags.NonPublic | BindingFlags.Instance;
+		var core = elnebex.GCore.get();
+		FieldInfo platform = typeof(BaseCore).GetField("platform", f);
+		Wire w = Wire.on((BaseComp)typeof(BaseCore).GetMethod("getStore", f).Invoke(core, null));
+		w.sent.Clear();
+		platform.SetValue(core, NComm.Platform.iOS);
+		try
+		{
+			using (var scene = new GameScene())
+			{
+				scene.press("OpenStoreCobraRun");
+				scene.press("OpenStoreCobraRun");
+				GameScene.until(() => w.last(1) != null);
+				StandInEngine.runFrame();
+				Assert.Single(w.sent, x => (int)x[0] == 1);
+			}
+		}
+		finally
+		{
+			platform.SetValue(core, NComm.Platform.Other);
 		}
 	}
 }

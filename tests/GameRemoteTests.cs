@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using CaldaRen;
 using elnebex;
 using NativeComm.remote;
@@ -10,16 +9,17 @@ using Xunit;
 public class GameRemoteTests
 {
 	[Fact]
-	public void remotesJoinTheHostTheirTouchesDriveTheirPlayersAndLeavingTheLobbyDropsThem()
+	public void remotesJoinTheHostDriveTheirPlayersAndAreReleasedOnEndingTheGameOrLeavingTheLobby()
 	{
 		using (var scene = new GameScene())
 		{
 			var gc = GameController.instance;
+			var host = GlobalHelper.instance.RemoteHostInstance();
 			scene.press("HostMultiplayerGame");
 			Assert.Equal(ScreenID.LobbyUI, scene.ctr.current.screenID);
 			string ide = null;
 			var client = new CustomRemoteClient(GCore.get(), (r, g, b) => { }, (t, d) => { }, s => ide = s);
-			var status = GameScene.connect(client, GlobalHelper.instance.RemoteHostInstance());
+			var status = GameScene.connect(client, host);
 			GameScene.until(() => ide != null);
 			Player local = gc.players.ps[0], remote = gc.players.ps[1];
 			Assert.Equal(InputHelper.InputDeviceTypes.Remote, remote.inputDeviceType);
@@ -35,65 +35,64 @@ public class GameRemoteTests
 			GameScene.until(() => local.pUI.lives == 2);
 			Assert.Equal(3, remote.lives);
 
+			// ending the game releases the phone, which joins the next hosted game
 			GameScene.back();
 			Assert.Equal(ScreenID.MainHome, scene.ctr.current.screenID);
+			GameScene.until(() => status() == RemoteClient.CONNECTION_DISCONNECTED && !remote.isConnected);
 			scene.press("HostMultiplayerGame");
-			Assert.Single(gc.players.ps);
+			ide = null;
+			GameScene.connect(client, host);
+			GameScene.until(() => ide != null && gc.players.ps.Count == 2);
+
+			// a phone that leaves the lobby frees its seat and takes one when it joins again
+			client.disconnect();
+			GameScene.until(() => gc.players.ps.Count == 1);
+			ide = null;
+			status = GameScene.connect(client, host);
+			GameScene.until(() => ide != null && gc.players.ps.Count == 2);
+
 			GameScene.back();
 			Assert.Equal(ScreenID.MainHome, scene.ctr.current.screenID);
 			GameScene.until(() => status() == RemoteClient.CONNECTION_DISCONNECTED);
 		}
 	}
 
-	[Theory]
-	[InlineData("fire")]
-	[InlineData("mouse")]
-	[InlineData("touch")]
-	public void aRemoteSendsItsTouchesShowsItsPlayerAndDisconnectsOnLeaving(string how)
+	[Fact]
+	public void aPhoneJoinsTheHostOfThisGameSendsItsTouchesAndShowsTheDisconnectPopups()
 	{
 		using (var scene = new GameScene())
 		{
-			var touches = new List<bool>();
-			int clients = 0;
-			var host = new CustomRemoteHost(GCore.get(), 60, "test", id => clients++, id => clients--, ex => { }, (id, down, t, time) => touches.Add(down));
-			host.startListening(1);
-			GameScene.connect(GlobalHelper.instance.RemoteClientInstance(), host);
-			GameScene.until(() => clients == 1);
-			scene.ctr.ShowScreen(ScreenID.Remote_ConnectedUI, ScreenFlags.None);
+			var gc = GameController.instance;
+			var host = GlobalHelper.instance.RemoteHostInstance();
+			gc.ConnectAllInputs(true, false);
+			GameScene.until(() => GameScene.port(host) > 0);
+			scene.press("JoinMultiplayerGame");
+			// the native layer reports this host beside the editor's test game, as it reports a discovered service
+			LibCore.reply(7, 4, 0, 1, GameScene.port(host), "{'n':'Duel||=|50','a':'127.0.0.1'}");
+			GameScene.until(() => scene.ctr.current.screenID == ScreenID.Remote_ConnectedUI);
 			Assert.Equal(60, Application.targetFrameRate);
 			Assert.False(GlobalController.instance.musicOn);
+			GameScene.until(() => gc.players.ps.Count == 1 && scene.connected.avatarUI.texture == gc.players.ps[0].avatarTex2D);
 
-			host.sendStringData(1, scene.seats[1].NameIDE);
-			GameScene.until(() => scene.connected.avatarUI.texture == scene.seats[1].avatarTex2D);
-			Assert.False(scene.connected.avatarPreloader.gameObject.activeInHierarchy);
+			// a touch reaches the host's player, which hides the info box
+			GameScene.fire();
+			GameScene.until(() => !gc.infoBox.activeInHierarchy);
 
-			press(how, true);
-			GameScene.until(() => touches.Count == 1);
-			press(how, false);
-			GameScene.until(() => touches.Count == 2);
-			Assert.Equal(new[] { true, false }, touches);
+			// back shows the disconnect confirm over the screen; its cancel keeps the link
+			GameScene.back();
+			Assert.Equal(ScreenID.Remote_DisconnectUI, scene.ctr.current.screenID);
+			GameScene.back();
+			Assert.Equal(ScreenID.Remote_ConnectedUI, scene.ctr.current.screenID);
+			gc.infoBox.SetActive(true);
+			GameScene.fire();
+			GameScene.until(() => !gc.infoBox.activeInHierarchy);
 
-			scene.ctr.ShowScreen(ScreenID.MainHome, ScreenFlags.None);
-			GameScene.until(() => clients == 0);
+			// a drop shows the disconnected popup; leaving the screen restores music and frame rate
+			host.disconnectAllClients();
+			GameScene.until(() => scene.ctr.current.screenID == ScreenID.Remote_DisconnectedUI);
+			scene.press("GoToMainScene");
 			Assert.True(GlobalController.instance.musicOn);
 			Assert.Equal(GlobalController.instance.targetFrameRate, Application.targetFrameRate);
-			host.stopListening();
-		}
-	}
-
-	static void press(string how, bool down)
-	{
-		if (how == "fire")
-		{
-			Rewired.ReInput.players.Players[0].setButton("Fire", down);
-		}
-		else if (how == "mouse")
-		{
-			StandInEngine.setMouseButton(0, down);
-		}
-		else
-		{
-			StandInEngine.setTouch(down ? TouchPhase.Began : TouchPhase.Ended);
 		}
 	}
 }

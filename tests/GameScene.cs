@@ -36,7 +36,11 @@ class GameScene : IDisposable
 			s.SetActive(id == ScreenID.MainHome);
 			screens[(int)id] = s.AddComponent<UIScreen>();
 			screens[(int)id].screenID = id;
+			screens[(int)id].isPopup = id == ScreenID.Remote_DisconnectUI || id == ScreenID.Remote_DisconnectedUI || id == ScreenID.ConnectPopup || id == ScreenID.Paused;
 		}
+		// the disconnect confirm's cancel returns to the connected screen
+		screens[(int)ScreenID.Remote_DisconnectUI].prevousScreenID = ScreenID.Remote_ConnectedUI;
+		screen<RemoteMainUI>(ScreenID.Remote_MainUI);
 		screen<LobbyUI>(ScreenID.LobbyUI);
 		screen<SinglePlayerUI>(ScreenID.SingleplayerUI);
 		screen<MultiPlayerUI>(ScreenID.MultiplayerUI);

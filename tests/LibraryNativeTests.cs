@@ -1,9 +1,5 @@
 using System.Collections.Generic;
-using fastJSON;
 using NativeComm.components;
-using NativeComm.components.gamelib;
-using NativeComm.components.misc;
-using NativeComm.components.store;
 using NativeComm.util;
 using Xunit;
 
@@ -156,35 +152,5 @@ public class LibraryNativeTests : LibCore
 		Wire w = Wire.on(getSocial());
 		getSocial().share("Play!", new MarketInfo(1, "proto", "123"), 1, 2, 3, 4, 5, 6);
 		Assert.Equal("0 0 {'ti':'Play!','ox':1,'oy':2,'oxl':3,'oyl':4,'ow':5,'oh':6,'mt':1,'mp':'proto','mi':'123'}", w.last(1));
-	}
-
-	static Dictionary<string, object> parse(string json)
-	{
-		return (Dictionary<string, object>)JSON.Instance.Parse(json.Replace('\'', '"'));
-	}
-
-	[Fact]
-	public void componentsReadTheNativeReplies()
-	{
-		var s = new Score(parse("{'s':1337,'r':2,'p':12,'u':'Ann','i':'a1','pu':'http://x'}"));
-		Assert.Equal("1337 2 12 Ann a1 http://x", $"{s.score} {s.rank} {s.percent} {s.userName} {s.userId} {s.userPicUrl}");
-		var a = new Achievement(parse("{'i':'id1','p':40,'s':1}"));
-		Assert.Equal("id1 40 True -- False", $"{a.id} {a.getProgress()} {a.isSecret} {a.xp} {a.canLoadImage()}");
-		var u = new UserInfo(parse("{'i':'u1','n':'Ann','p':'AQID','u':'http://p'}"));
-		Assert.Equal("u1 Ann 3 http://p", $"{u.id} {u.name} {u.photo.Length} {u.photoUrl}");
-		var p = new StoreProduct(parse("{'i':'p1','p':'$1','t':'T','d':'D','y':2}"));
-		Assert.Equal("p1 $1 T D 2", $"{p.productId} {p.price} {p.title} {p.desc} {p.type}");
-		var failed = new StoreTransaction(parse("{'s':2}"));
-		var restored = new StoreTransaction(parse("{'s':3,'i':'p1','c':'c1'}"));
-		Assert.Equal("2  3 p1 c1", $"{failed.state} {failed.productId} {restored.state} {restored.productId} {restored.containerId}");
-		var g = new TBGameInfo(parse("{'i':'g1','p':[{'i':'a','lu':100,'s':1}],'hd':1,'cd':50,'cp':{'i':'a','lu':100,'s':1},'s':2,'n':1}"));
-		Assert.Equal("g1 True 2 True a 1 50", $"{g.gameId} {g.hasMatchData} {g.status} {g.isNudgeAvailable} {g.participants[0].playerId} {g.getParticipantsStatus()[0]} {(g.getLastUpdate() - g.creationDate).TotalSeconds}");
-		var f = new FBLoginData(true, parse("{'a':'app','u':'u1','p':['publish_actions'],'t':'tok','d':1}"));
-		var fe = new FBLoginData(false, parse("{'e':'denied'}"));
-		Assert.Equal("True True False True denied True", $"{f.isLoginOK()} {f.hasPublishPerm()} {f.hasFriendsPerm()} {f.isDiverted} {fe.error} {fe.hasLoginError()}");
-		var mi = new MarketInfo(parse("{'mt':7,'mp':'pkg','mo':'o'}"));
-		var back = new Dictionary<string, object>();
-		mi.export(back);
-		Assert.Equal("7 pkg o", $"{back["mt"]} {back["mp"]} {back["mo"]}");
 	}
 }

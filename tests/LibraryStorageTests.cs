@@ -52,6 +52,23 @@ public class LibraryStorageTests : LibCore
 	}
 
 	[Fact]
+	public void aRefusedSameSecondTransactionLeavesTheValueAndTheLogInAgreement()
+	{
+		freshData();
+		CloudLogStorage2 lg = (CloudLogStorage2)initCloudStorage("tx", "pw", true);
+		start();
+		until(() => DateTime.UtcNow.Millisecond < 500);
+		int t = now();
+		lg.addTransaction(3, 40);
+		Assert.Equal("Times are the same !!!", Assert.Throws<Exception>(() => lg.addTransaction(3, 55)).Message);
+		until(() => now() > t && DateTime.UtcNow.Millisecond < 500);
+		int t2 = now();
+		lg.addTransaction(3, 60).commit();
+		Assert.Equal(60, lg.getItemValue(3, 0));
+		Assert.Equal(logOf(t, 0, t, 40, t2, 20), lg.get("i|d3", (object)null));
+	}
+
+	[Fact]
 	public void withCloudSyncAUsersSaveRoundTripsThroughGameLibsStorageCommands()
 	{
 		Wire g = Wire.on(getGameLib());

@@ -73,6 +73,7 @@ public class LibraryStoreTests : LibCore
 		LibraryStoreTests native = new LibraryStoreTests();
 		native.start();
 		Wire m = Wire.on(getMisc()), s = Wire.on(getStore());
+		s.sent.Clear();
 		string answer = "1,1,null";
 		m.answer = (cmd, r) => {
 			if (cmd == 14)

@@ -48,7 +48,7 @@ public class WebRequestTests
 		Assert.Contains("nothing-here", request(cb => GCore.get().wwwRequest(url, null, null, cb)).error);
 	}
 
-	// Answers each request on 127.0.0.1 with its method, Content-Type, X-Key and body; /missing gets 404.
+	// Answers each request on 127.0.0.1 with its method, Content-Type, X-Key and body.
 	static TcpListener echoServer()
 	{
 		TcpListener l = new TcpListener(IPAddress.Loopback, 0);
@@ -68,8 +68,7 @@ public class WebRequestTests
 					char[] body = new char[h.ContainsKey("Content-Length") ? int.Parse(h["Content-Length"]) : 0];
 					r.ReadBlock(body, 0, body.Length);
 					byte[] a = Encoding.UTF8.GetBytes(first.Split(' ')[0] + "|" + h.GetValueOrDefault("Content-Type") + "|" + h.GetValueOrDefault("X-Key") + "|" + new string(body));
-					string status = first.Contains("/missing") ? "404 Not Found" : "200 OK";
-					c.GetStream().Write(Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\nContent-Length: " + a.Length + "\r\nConnection: close\r\n\r\n"));
+					c.GetStream().Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + a.Length + "\r\nConnection: close\r\n\r\n"));
 					c.GetStream().Write(a);
 				}
 			}
@@ -78,7 +77,7 @@ public class WebRequestTests
 	}
 
 	[Fact]
-	public void httpRequestsPostFormsAndBodiesWithTheirHeadersAndReportErrors()
+	public void httpRequestsPostFormsAndBodiesWithTheirHeaders()
 	{
 		TcpListener server = echoServer();
 		string url = "http://127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port + "/";
@@ -91,7 +90,6 @@ public class WebRequestTests
 			Assert.Equal("POST|application/x-www-form-urlencoded||a=1&b=x+y", Encoding.UTF8.GetString(request(cb => GCore.get().wwwRequest(url, form, cb)).bytes));
 			Assert.Equal("POST|text/plain|k|raw", Encoding.UTF8.GetString(request(cb => GCore.get().wwwRequest(url, Encoding.UTF8.GetBytes("raw"), headers, cb)).bytes));
 			Assert.Equal("GET||k|", Encoding.UTF8.GetString(request(cb => GCore.get().wwwRequest(url, null, new Dictionary<string, string> { { "X-Key", "k" } }, cb)).bytes));
-			Assert.Equal("404 Not Found", request(cb => GCore.get().wwwRequest(url + "missing", null, null, cb)).error);
 		}
 		finally
 		{

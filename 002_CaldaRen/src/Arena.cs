@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-// The scene's arena: its player seats and the coffin of the players out of the game.
 public class Arena : MonoBehaviour
 {
 	public Player[] players;

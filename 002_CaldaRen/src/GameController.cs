@@ -5,7 +5,6 @@ using UnityEngine;
 using Rewired;
 using CaldaRen;
 
-// Runs the duel: players take the arena's seats, and each round goes Ready, Steady and Bang.
 public class GameController : MonoBehaviour
 {
 	public enum ShootStatus
@@ -57,18 +56,24 @@ public class GameController : MonoBehaviour
 		shootStatus = ShootStatus.Ready;
 		if (removePlayers)
 		{
-			foreach (Player p in players.ps)
+			foreach (Player p in players.ps.ToArray())
 			{
-				p.Deactivate(false);
-				p.RewiredPlayer = null;
-				p.isAI = false;
-				GlobalController.instance.inputIds.Remove(p.inputTypeId);
+				FreeSeat(p);
 			}
-			players.ps.Clear();
 		}
 	}
 
-	// Gives each local input a player and, unless single player, lets remotes join as players.
+	// the player leaves the game and its input may take a seat again
+	public void FreeSeat(Player p)
+	{
+		p.Deactivate(false);
+		p.RewiredPlayer = null;
+		p.isAI = false;
+		GlobalController.instance.inputIds.Remove(p.inputTypeId);
+		players.ps.Remove(p);
+	}
+
+	// gives each local input a player and, unless single player, lets remotes join as players
 	public void ConnectAllInputs(bool remoteOnly, bool singlePlayer)
 	{
 		if (!remoteOnly)
@@ -89,7 +94,7 @@ public class GameController : MonoBehaviour
 		}
 	}
 
-	// An input not yet given takes a free seat of the arena; null when there is none.
+	// an input not yet given takes a free seat of the arena; null when there is none
 	public Player JoinPlayer(InputHelper.InputDeviceTypes type, string inputId)
 	{
 		var p = Array.Find(arena.players, a => !players.ps.Contains(a));
@@ -108,7 +113,7 @@ public class GameController : MonoBehaviour
 		return p;
 	}
 
-	// A training game of the local player against the AI.
+	// a training game of the local player against the AI
 	public void CreateSinglePlayerGame()
 	{
 		isGameTraining = true;
@@ -211,7 +216,7 @@ public class GameController : MonoBehaviour
 		}
 	}
 
-	// Stops the game; when it was played to the end, the last player standing wins.
+	// stops the game; when it was played to the end, the last player standing wins
 	public void GameOver(bool ended)
 	{
 		StopAllCoroutines();

@@ -1,6 +1,5 @@
 using UnityEngine;
 
-// The game's UI that carries the players' labels.
 public class GamePlayUI : MonoBehaviour
 {
 	public PlayerUI CreatePlayerUI(Player player)

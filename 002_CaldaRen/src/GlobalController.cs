@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using NativeComm;
 
-// The game's settings and what this device can do in a multiplayer game.
 public class GlobalController : MonoBehaviour
 {
 	public static GlobalController instance;

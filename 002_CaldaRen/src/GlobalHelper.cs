@@ -3,7 +3,6 @@ using UnityEngine;
 using CaldaRen;
 using elnebex;
 
-// The game's remote play: its client (this device as a remote) and its host (remotes as players).
 public class GlobalHelper : MonoBehaviour
 {
 	public static GlobalHelper instance;
@@ -45,6 +44,11 @@ public class GlobalHelper : MonoBehaviour
 				if (p != null)
 				{
 					p.Disconnect();
+					// a remote that leaves before the game starts frees its seat
+					if (UIController.Instance.current.screenID == ScreenID.LobbyUI)
+					{
+						GameController.instance.FreeSeat(p);
+					}
 				}
 			}, (ex) => {
 				Debug.LogError("Remote host: " + ex.Message);

@@ -1,6 +1,5 @@
 using UnityEngine;
 
-// The screen where remotes join a hosted game.
 public class LobbyUI : MonoBehaviour
 {
 	// the host stops taking remotes and drops those it has

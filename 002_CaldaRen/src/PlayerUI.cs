@@ -1,6 +1,5 @@
 using UnityEngine;
 
-// A player's label (its shot time or its fault) and lives, shown at the player's UI holder.
 public class PlayerUI : MonoBehaviour
 {
 	public Player player;

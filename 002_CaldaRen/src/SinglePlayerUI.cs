@@ -1,6 +1,5 @@
 using UnityEngine;
 
-// The single-player screen.
 public class SinglePlayerUI : MonoBehaviour
 {
 	// takes the game's players off the arena

@@ -110,11 +110,8 @@ namespace UnityEngine
 	{
 		public float playbackSpeed { get; set; } = 1f;
 
-		public bool isPlaying { get; private set; }
-
 		public void Play()
 		{
-			isPlaying = true;
 		}
 	}
 }

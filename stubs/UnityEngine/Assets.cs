@@ -163,17 +163,6 @@ namespace UnityEngine
 
 	public struct Hash128
 	{
-		private readonly string value;
-
-		internal Hash128(string value)
-		{
-			this.value = value;
-		}
-
-		public override string ToString()
-		{
-			return value;
-		}
 	}
 
 	/// <summary>Runs a load on a later frame of the stand-in's loop, then marks its operation done.</summary>
@@ -194,7 +183,6 @@ namespace UnityEngine
 		void Update()
 		{
 			work();
-			op.progress = 1f;
 			op.isDone = true;
 			Destroy(gameObject);
 		}
@@ -224,7 +212,7 @@ namespace UnityEngine
 					{
 						b.manifest = new AssetBundleManifest();
 					}
-					b.manifest.add(f[1], new Hash128(f[2]), f[3..]);
+					b.manifest.add(f[1], f[3..]);
 				}
 			}
 			return b;
@@ -304,25 +292,21 @@ namespace UnityEngine
 		public byte[] bytes { get; internal set; }
 	}
 
-	/// <summary>The bundles of a build, each with its hash and direct dependencies, in the manifest's order.</summary>
+	/// <summary>The bundles of a build, each with its direct dependencies, in the manifest's order.</summary>
 	public class AssetBundleManifest : Object
 	{
 		private readonly List<string> names = new List<string>();
-		private readonly Dictionary<string, Hash128> hashes = new Dictionary<string, Hash128>();
 		private readonly Dictionary<string, string[]> dependencies = new Dictionary<string, string[]>();
 
-		internal void add(string bundle, Hash128 hash, string[] deps)
+		internal void add(string bundle, string[] deps)
 		{
 			names.Add(bundle);
-			hashes[bundle] = hash;
 			dependencies[bundle] = deps;
 		}
 
 		public Hash128 GetAssetBundleHash(string assetBundleName)
 		{
-			Hash128 h;
-			hashes.TryGetValue(assetBundleName, out h);
-			return h;
+			return new Hash128();
 		}
 
 		public string[] GetDirectDependencies(string assetBundleName)

@@ -117,7 +117,6 @@ namespace UnityEngine
 		None = 0,
 		HideInHierarchy = 1,
 		HideInInspector = 2,
-		DontSaveInEditor = 4,
 		NotEditable = 8
 	}
 
@@ -348,7 +347,6 @@ namespace UnityEngine
 		public Transform parent
 		{
 			get { return parentTransform; }
-			set { SetParent(value, true); }
 		}
 
 		/// <summary>Positions are kept as given, in world space.</summary>
@@ -391,23 +389,9 @@ namespace UnityEngine
 
 	public class Behaviour : Component
 	{
-		private bool isEnabled = true;
-
 		public bool enabled
 		{
-			get { return isEnabled; }
-			set
-			{
-				if (isEnabled != value)
-				{
-					isEnabled = value;
-					MonoBehaviour b = this as MonoBehaviour;
-					if (b != null && gameObject.activeInHierarchy)
-					{
-						b.callMessage(value ? "OnEnable" : "OnDisable");
-					}
-				}
-			}
+			get { return true; }
 		}
 	}
 
@@ -443,7 +427,17 @@ namespace UnityEngine
 				{
 					if (m.Name == message && m.GetParameters().Length == args.Length)
 					{
-						object r = m.Invoke(this, args);
+						object r;
+						try
+						{
+							r = m.Invoke(this, args);
+						}
+						catch (TargetInvocationException e)
+						{
+							// As in Unity, a script's exception is logged and ends only the call that threw.
+							Debug.LogError(e.InnerException);
+							return;
+						}
 						if (r is IEnumerator)
 						{
 							StartCoroutine((IEnumerator)r);
@@ -461,16 +455,26 @@ namespace UnityEngine
 
 		public Coroutine StartCoroutine(string methodName)
 		{
+			return startNamedCoroutine(methodName, null, Type.EmptyTypes);
+		}
+
+		public Coroutine StartCoroutine(string methodName, object value)
+		{
+			return startNamedCoroutine(methodName, new object[] { value }, new Type[] { value.GetType() });
+		}
+
+		private Coroutine startNamedCoroutine(string methodName, object[] args, Type[] types)
+		{
 			MethodInfo m = null;
 			for (Type t = GetType(); m == null && t != null; t = t.BaseType)
 			{
-				m = t.GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+				m = t.GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, types, null);
 			}
 			if (m == null)
 			{
 				throw new ArgumentException("Coroutine '" + methodName + "' couldn't be started");
 			}
-			return startCoroutine((IEnumerator)m.Invoke(this, null), methodName);
+			return startCoroutine((IEnumerator)m.Invoke(this, args), methodName);
 		}
 
 		public void StopCoroutine(string methodName)
@@ -482,15 +486,6 @@ namespace UnityEngine
 					c.finished = true;
 					coroutines.Remove(c);
 				}
-			}
-		}
-
-		public void StopCoroutine(Coroutine routine)
-		{
-			if (routine != null)
-			{
-				routine.finished = true;
-				coroutines.Remove(routine);
 			}
 		}
 
@@ -553,7 +548,18 @@ namespace UnityEngine
 			while (c.stack.Count > 0)
 			{
 				IEnumerator top = c.stack.Peek();
-				if (!top.MoveNext())
+				bool more;
+				try
+				{
+					more = top.MoveNext();
+				}
+				catch (Exception e)
+				{
+					// As in Unity, a coroutine that throws is logged and ends.
+					Debug.LogError(e);
+					break;
+				}
+				if (!more)
 				{
 					c.stack.Pop();
 					continue;
@@ -622,7 +628,6 @@ namespace UnityEngine
 	public class AsyncOperation : YieldInstruction
 	{
 		public bool isDone { get; internal set; }
-		public float progress { get; internal set; }
 	}
 
 	public static class Time
@@ -662,7 +667,6 @@ namespace UnityEngine
 		WindowsEditor = 7,
 		IPhonePlayer = 8,
 		Android = 11,
-		LinuxPlayer = 13,
 		LinuxEditor = 16,
 		WebGLPlayer = 17,
 		WSAPlayerX86 = 18,
@@ -759,12 +763,7 @@ namespace UnityEngine
 
 	public enum ScreenOrientation
 	{
-		Unknown = 0,
-		Portrait = 1,
-		PortraitUpsideDown = 2,
-		LandscapeLeft = 3,
-		LandscapeRight = 4,
-		AutoRotation = 5
+		Portrait = 1
 	}
 
 	public static class Screen
@@ -848,7 +847,6 @@ namespace UnityEngine.SceneManagement
 
 			void Update()
 			{
-				op.progress = 1f;
 				op.isDone = true;
 				StandInEngine.loadedScene = index;
 				Debug.Log("Scene " + index + " loaded");

@@ -2,7 +2,6 @@ using UnityEngine;
 
 namespace CaldaRen
 {
-// Plays the UI's sounds through the AudioSource on its object while sound effects are on.
 public class AudioController : MonoBehaviour
 {
 	public static AudioController Instance;

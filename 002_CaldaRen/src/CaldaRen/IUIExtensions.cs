@@ -1,6 +1,5 @@
 namespace CaldaRen
 {
-// The screens that the game's files name.
 public enum ScreenID
 {
 	MainHome,
@@ -32,7 +31,6 @@ public enum UIInputMode
 	Controller
 }
 
-// What the game adds to the UI controller: its buttons, toggles, transitions and back key.
 public interface IUIExtensions
 {
 	void DidPressButton(ScreenID sid, string sender);

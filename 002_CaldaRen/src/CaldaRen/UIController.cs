@@ -3,8 +3,6 @@ using UnityEngine.EventSystems;
 
 namespace CaldaRen
 {
-// Shows one screen at a time (its children) and hands the scene's buttons, toggles and back key
-// to the game's IUIExtensions on the same object.
 public class UIController : MonoBehaviour
 {
 	public static UIController Instance;
@@ -28,13 +26,13 @@ public class UIController : MonoBehaviour
 		}
 	}
 
-	// Called by the scene's buttons with their names.
+	// called by the scene's buttons with their names
 	public void DidPressButton(string sender)
 	{
 		extensions.DidPressButton(current.screenID, sender);
 	}
 
-	// Called by the scene's toggles with their names.
+	// called by the scene's toggles with their names
 	public bool ToggleButtonStatus(string sender)
 	{
 		return extensions.ToggleButtonStatus(current.screenID, sender);
@@ -49,9 +47,15 @@ public class UIController : MonoBehaviour
 	{
 		UIScreen next = GetScreenByID(id, true);
 		UIScreen from = current;
-		if (from != null && from != next)
+		if (!next.isPopup)
 		{
-			from.gameObject.SetActive(false);
+			foreach (UIScreen s in GetComponentsInChildren<UIScreen>(true))
+			{
+				if (s != next)
+				{
+					s.gameObject.SetActive(false);
+				}
+			}
 		}
 		if (flags == ScreenFlags.RememberPrevious && from != null)
 		{

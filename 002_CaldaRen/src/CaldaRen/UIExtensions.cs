@@ -250,7 +250,7 @@ public class UIExtensions : MonoBehaviour, IUIExtensions
 	public void InvokeNextFrame(string sender)
 	{
 	    StopCoroutine("_InvokeNextFrame");
-		StartCoroutine (_InvokeNextFrame (sender));
+		StartCoroutine ("_InvokeNextFrame", sender);
 	}
 
 	IEnumerator _InvokeNextFrame(string sender)

@@ -2,15 +2,17 @@ using UnityEngine;
 
 namespace CaldaRen
 {
-// A screen of the UI: a child of the UI controller, shown while its object is active.
 public class UIScreen : MonoBehaviour
 {
 	public ScreenID screenID;
 	public ScreenID prevousScreenID;
+	// set by the scene on the screens shown over the current one
+	public bool isPopup;
 
+	// only the screen in front is active; a popup leaves the screen beneath it enabled
 	public bool active
 	{
-		get { return gameObject.activeInHierarchy; }
+		get { return gameObject.activeInHierarchy && UIController.Instance.current == this; }
 	}
 
 	public void Hide(bool showPrevious)

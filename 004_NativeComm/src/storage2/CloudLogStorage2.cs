@@ -177,7 +177,6 @@ namespace NativeComm.storage2
 			}
 			
 			int valueTransaction = value - lastValue;
-			finalValues[item] = value;
 			
 			List<TransactionData> tdata;
 			int time = getCurrentTime();
@@ -197,6 +196,7 @@ namespace NativeComm.storage2
 				}
 			}
 			
+			finalValues[item] = value;
 			tdata.Add(new TransactionData(time, valueTransaction));
 			changes[item] = true;
 
