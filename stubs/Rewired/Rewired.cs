@@ -1,7 +1,7 @@
 /*
  * Stand-in for the Rewired input asset (not its code): the players configured in the input
- * manager (here one, the keyboard, mouse and pad of the machine) and their button queries.
- * setButton, which belongs to this stand-in alone, presses or releases a button as a device would.
+ * manager (here one; it reads no device) and their button queries. setButton, which belongs to
+ * this stand-in alone, presses or releases its buttons.
  */
 using System.Collections.Generic;
 using UnityEngine;
