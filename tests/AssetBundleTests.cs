@@ -61,7 +61,13 @@ public class AssetBundleTests
 		c.getAssetBundleManager().unload("scene");
 		Assert.True(scene == null);
 		Assert.Contains("has not been loaded", Assert.Throws<Exception>(() => c.getAssetBundleManager().unload("common")).Message);
-		Assert.Equal("scene_" + H, load(c, "scene", null, null, null).name);
+		// two direct loads hold it twice
+		scene = load(c, "scene", null, null, null);
+		load(c, "scene", null, null, null);
+		c.getAssetBundleManager().unload("scene");
+		Assert.Equal("scene_" + H, scene.name);
+		c.getAssetBundleManager().unload("scene");
+		Assert.True(scene == null);
 	}
 
 	[Theory]

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using NativeComm.components;
 using NativeComm.util;
@@ -10,8 +11,9 @@ public class LibraryNativeTests : LibCore
 	{
 		freshData();
 		Wire m = Wire.on(getMisc());
-		// An ask-login that comes before any listener waits in Misc.
+		// An ask-login and a login state that come before any listener wait in Misc.
 		reply(4, 9, 0, 5);
+		reply(4, 9, 0, 2, 1, "{'a':'app','u':'u0','p':[],'t':'tok','n':'Ann'}");
 		// This platform has the social network (the editor has not).
 		m.answer = (cmd, r) => {
 			if (cmd == 4)
@@ -34,13 +36,13 @@ public class LibraryNativeTests : LibCore
 		reply(4, 9, 0, 2, 1, "{'a':'app','u':'u1','p':['user_friends'],'t':'tok','n':'Ann'}");
 		reply(4, 9, 0, 6, 0, "{'l':[{'i':'r1','d':'gift','n':'Bob','fi':'f1'}]}");
 		reply(4, 9, 0, 10, 0, "{'r':'gift,life'}");
-		Assert.Equal(new[] { "login Ann" }, seen);
+		Assert.Equal(new[] { "login Ann", "login Ann" }, seen);
 
 		// Released: the ask-login, then the requests (their ids deleted), then the completed ones.
 		getFBRequestManager().setOnRequestCB(getMiscStorage(), r => seen.Add("request " + r.fromName),
 			done => seen.Add("done " + string.Join("+", done)), data => false, null);
 		suppressFBAskLoginAndRequestData(false);
-		Assert.Equal(new[] { "login Ann", "ask", "request Bob", "done gift+life" }, seen);
+		Assert.Equal(new[] { "login Ann", "login Ann", "ask", "request Bob", "done gift+life" }, seen);
 		Assert.Equal("7 0 {'l':['r1']}", m.last(13));
 
 		int n = m.sent.Count;
@@ -59,6 +61,17 @@ public class LibraryNativeTests : LibCore
 		Assert.True(invited);
 		fbLogout(false, false);
 		Assert.Equal("3 2 null", m.last(13));
+		// A later setFBLoginCB's ask-login callback is the one called.
+		setFBLoginCB(d => { }, () => seen.Add("ask again"));
+		reply(4, 9, 0, 5);
+		Assert.Equal("ask again", seen[seen.Count - 1]);
+	}
+
+	[Fact]
+	public void theMacListenerGetsAsFarAsTheNativeLibrary()
+	{
+		// This machine has no OSXNative library; connecting the callback must not fail before it.
+		Assert.Throws<DllNotFoundException>(() => WSA.util.OSXNativeComm.initOSXListener(d => { }));
 	}
 
 	[Fact]

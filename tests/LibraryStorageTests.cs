@@ -16,6 +16,7 @@ public class LibraryStorageTests : LibCore
 		Storage2 st = initStorage("prog", "secretpass", false);
 		start();
 		st.set("level", value).commit();
+		Assert.Equal(3L, st.set("plays", 3).get("plays", 0L));
 		until(() => File.Exists(dir + "/st_prog") && new FileInfo(dir + "/st_prog").Length > 0);
 		Assert.DoesNotContain("dragon", File.ReadAllText(dir + "/st_prog"));
 

@@ -106,10 +106,12 @@ namespace NativeComm.remote
 			}
 			catch(Exception ex)
 			{
+				s.Close();
 				ThreadBehaviour.run(()=>{
 					inConnect=false;
 					onError(ex);
 				});
+				return;
 			}
 
 			beginRead(s,connectionStatus,onError);

@@ -10,7 +10,7 @@ namespace NativeComm.assets
 		AssetBundleMeta meta;
 		AssetBundleManifestInfo manifestInfo;
 		AssetBundle bundle = null;
-		Dictionary<String, bool> parentDependencies;
+		Dictionary<String, int> parentDependencies;
 		List<Action<Exception>> loadedCBs = null;
 		List<AssetBundleProgress> progressCBs = null;
 		bool inLoading = false;
@@ -26,7 +26,7 @@ namespace NativeComm.assets
 			this.bundleLoader = bundleLoader;
 			this.meta = meta;
 			this.manifestInfo = manifestInfo;
-			this.parentDependencies = new System.Collections.Generic.Dictionary<String, bool>();
+			this.parentDependencies = new System.Collections.Generic.Dictionary<String, int>();
 		}
 
 		public virtual bool unload(AssetBundleInfo parent)
@@ -36,7 +36,10 @@ namespace NativeComm.assets
 			{
 				throw new Exception("'" + meta.name + "' has not been loaded via dep path: " + name);
 			}
-			parentDependencies.Remove(name);
+			if (--parentDependencies[name] == 0)
+			{
+				parentDependencies.Remove(name);
+			}
 			if (parentDependencies.Count > 0)
 			{
 				return false;
@@ -77,8 +80,11 @@ namespace NativeComm.assets
 
 		public void addCallbacks(Action<Exception> loaded, AssetBundleProgress progress, String variant, String lang, String country, AssetBundleInfo parent)
 		{
-			// add this dependency
-			parentDependencies[getDependencyName(parent)] = true;
+			// add this dependency; a direct load of a loaded or loading bundle holds one more reference
+			String name = getDependencyName(parent);
+			int count;
+			parentDependencies.TryGetValue(name, out count);
+			parentDependencies[name] = (parent == null && (bundle != null || isNoneLoaded || inLoading)) ? count + 1 : 1;
 			if (loaded != null)
 			{
 				// already loaded, call it

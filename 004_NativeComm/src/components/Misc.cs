@@ -643,8 +643,10 @@ namespace NativeComm.components
 			lastFBLoginData = new FBLoginData(status, data);
 			// Every registered listener receives the same cached object each time the host reports
 			// the login state.
-			foreach(Action<FBLoginData> cb in fbLoginCB) {
-				cb(lastFBLoginData);
+			if(fbLoginCB != null) {
+				foreach(Action<FBLoginData> cb in fbLoginCB) {
+					cb(lastFBLoginData);
+				}
 			}
 		}
 		

@@ -225,7 +225,7 @@ namespace NativeComm.core {
 		}
 
 		protected CloudStorage2 initCloudStorage(string name, string pass, bool useTransactionsLog, List<BaseStorageProvider> providers = null, bool isLegacyRW = false) {
-			if(cloudEncStorage.ContainsKey(name)) {
+			if(encStorage.ContainsKey(name)) {
 				throw new Exception("Cloud Storage already exists: " + name);
 			}
 			CloudStorage2 stor;
@@ -487,8 +487,8 @@ namespace NativeComm.core {
 						hasFBAskLogin = true;
 					} else {
 						hasFBAskLogin = false;
-						if(onFBAskLoginCB != null) {
-							onFBAskLoginCB();
+						if(this.onFBAskLoginCB != null) {
+							this.onFBAskLoginCB();
 						}
 					}
 				}, delegate(List<FBRequestData> reqData) {

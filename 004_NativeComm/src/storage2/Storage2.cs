@@ -199,7 +199,7 @@ namespace NativeComm.storage2 {
         }
 
         public long get(string key, long def){
-            return (long)get(key, (object)def);
+            return Convert.ToInt64(get(key, (object)def));
         }
 
         public bool get(string key, bool def){
@@ -375,11 +375,13 @@ namespace NativeComm.storage2 {
                                 }
                             } else {
                                 if (serializedData != sData){
-                                    BGTask.saveStorage(getStoragePath(uInfo, n), sData, isLegacyRW, n, delegate {
-                                        // serializedData is updated only after saveStorage calls
-                                        // back.
+                                    BGTask.saveStorage(getStoragePath(uInfo, n), sData, isLegacyRW, n, delegate(bool saved) {
+                                        // serializedData is updated only once saveStorage reports
+                                        // the write, so a failed one is written again.
                                         ThreadBehaviour.run(delegate {
-                                            serializedData = sData;
+                                            if (saved){
+                                                serializedData = sData;
+                                            }
                                             cb(sData, true);
                                         });
                                     });

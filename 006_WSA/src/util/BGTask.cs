@@ -56,7 +56,7 @@ namespace WSA.util
 		static bool replaceChecked = false;
 		static MethodInfo replaceMethod = null;
 
-		public static void saveStorage(string path, string sData, bool isLegacyRW, string name, Action cb)
+		public static void saveStorage(string path, string sData, bool isLegacyRW, string name, Action<bool> cb)
 		{
 			if (!replaceChecked)
 			{
@@ -90,11 +90,11 @@ namespace WSA.util
 		            }
 
 		            replaceMethod.Invoke(null, new System.Object[] {tempFileName, path, null, true});
-		            cb();
+		            cb(true);
 		        }
 		        catch (Exception)
 		        {
-		        	cb();
+		        	cb(false);
 		        }
 	    	}
 	    	else
@@ -115,11 +115,11 @@ namespace WSA.util
 
 		            File.Move(tempFileName, path);
 
-		            cb();
+		            cb(true);
 		        }
 		        catch (Exception)
 		        {
-		        	cb();
+		        	cb(false);
 		        }
 	    	}
 		}

@@ -34,7 +34,7 @@ namespace WSA.util
 				messageCB(data);
 			};
 
-			cbHandle = GCHandle.Alloc(cb, GCHandleType.Pinned);
+			cbHandle = GCHandle.Alloc(cb, GCHandleType.Normal);
 	
 			_uConnectCallback(cb);
 		}

@@ -45,12 +45,12 @@ namespace NativeComm.components.misc
 
 		public bool hasFriendsPerm()
 		{
-			return permissions.Contains("user_friends");
+			return permissions != null && permissions.Contains("user_friends");
 		}
 
 		public bool hasPublishPerm()
 		{
-			return permissions.Contains("publish_actions");
+			return permissions != null && permissions.Contains("publish_actions");
 		}
 
 		public FBLoginData(string error)

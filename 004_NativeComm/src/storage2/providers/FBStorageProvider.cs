@@ -124,9 +124,14 @@ namespace NativeComm.storage2.providers
 						} catch (System.Exception) {
 						}
 
-						errorRetries++;
-						if (errorRetries <= MAX_RESPONSE_ERROR_RETRIES)
-							retryLoad (uInfo);
+						ThreadBehaviour.run (delegate {
+							if (dataIndex != dataLoadIndex || !isUserOK (uInfo)) {
+								return;
+							}
+							errorRetries++;
+							if (errorRetries <= MAX_RESPONSE_ERROR_RETRIES)
+								retryLoad (uInfo);
+						});
 					});
 				} else {
 					retryLoad (uInfo);
@@ -225,9 +230,14 @@ namespace NativeComm.storage2.providers
 						} catch (System.Exception) {
 						}
 
-						errorSaveRetries++;
-						if (errorSaveRetries <= MAX_RESPONSE_ERROR_RETRIES)
-							retrySave (uInfo);
+						ThreadBehaviour.run (delegate {
+							if (reqIndex != dataSaveIndex || !isUserOK (uInfo)) {
+								return;
+							}
+							errorSaveRetries++;
+							if (errorSaveRetries <= MAX_RESPONSE_ERROR_RETRIES)
+								retrySave (uInfo);
+						});
 					});
 				} else {
 					retrySave (uInfo);
@@ -262,6 +272,7 @@ namespace NativeComm.storage2.providers
 
 			if (data.ContainsKey ("o")) {
 				lastDataVersion = ver;
+				errorSaveRetries = 0;
 				return;
 			}
 			if (data.ContainsKey ("c")) {
