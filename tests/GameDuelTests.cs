@@ -3,7 +3,7 @@ using UnityEngine;
 using Xunit;
 using CaldaRen;
 
-// Job 20, the single-player duel, and the rules it rests on: false start, fastest shot, lives and
+// The single-player duel, and the rules it rests on: false start, fastest shot, lives and
 // game over. Each round waits one to three seconds for Bang, as the game does.
 public class GameDuelTests
 {

@@ -8,7 +8,7 @@ using NativeComm.core;
 using UnityEngine;
 using Xunit;
 
-// Jobs 18 and 19: the menu buttons and the back key, through the UI controller and UIExtensions.
+// The menu buttons and the back key, through the UI controller and UIExtensions.
 public class GameMenuTests
 {
 	[Theory]

@@ -5,7 +5,7 @@ using NativeComm.remote;
 using UnityEngine;
 using Xunit;
 
-// Jobs 21 and 22: the multiplayer host with remotes on 127.0.0.1, and this device as a remote.
+// The multiplayer host with remotes on 127.0.0.1, and this device as a remote.
 public class GameRemoteTests
 {
 	[Fact]
