@@ -26,7 +26,7 @@ namespace NativeComm.assets
 			this.bundleLoader = bundleLoader;
 			this.meta = meta;
 			this.manifestInfo = manifestInfo;
-			this.parentDependencies = new System.Collections.Generic.Dictionary<String, int>();
+			this.parentDependencies = new Dictionary<String, int>();
 		}
 
 		public virtual bool unload(AssetBundleInfo parent)
@@ -204,17 +204,17 @@ namespace NativeComm.assets
 
 		void loadBundle()
 		{
-			if (meta.deployType == "w")
+			if (meta.deployType == AssetBundleMeta.LOAD_TYPE_WEB)
 			{
 				//  web
 				loadBundleWeb();
 			}
-			else if (meta.deployType == "d")
+			else if (meta.deployType == AssetBundleMeta.LOAD_TYPE_DEMAND)
 			{
 				// on-demand
 				loadBundleOnDemand();
 			}
-			else if (meta.deployType == "n")
+			else if (meta.deployType == AssetBundleMeta.LOAD_TYPE_NONE)
 			{
 				// none, e.g. executable
 				isNoneLoaded = true;
@@ -269,7 +269,7 @@ namespace NativeComm.assets
 		{
 			if (mustUnloadOnDemandResource)
 			{
-				loadOnDemand2(onDemandPath);
+				loadOnDemandFromPath(onDemandPath);
 			}
 			else
 			{
@@ -282,7 +282,7 @@ namespace NativeComm.assets
 						{
 							mustUnloadOnDemandResource = true;
 							onDemandPath = path;
-							loadOnDemand2(path);
+							loadOnDemandFromPath(path);
 						}
 						else
 						{
@@ -293,7 +293,7 @@ namespace NativeComm.assets
 			}
 		}
 
-		void loadOnDemand2(String path)
+		void loadOnDemandFromPath(String path)
 		{
 			if (getPlatform() == NComm.Platform.iOS)
 			{
@@ -375,17 +375,17 @@ namespace NativeComm.assets
 			
 		protected String getGeneratedBundlesPlatformPath()
 		{
-			String path = bundleLoader.getCore().getEditorTargetPlatform();
-			if (path == null)
+			String targetPlatform = bundleLoader.getCore().getEditorTargetPlatform();
+			if (targetPlatform == null)
 			{
 				throw new Exception("EditorTargetPlatform not set. If want to test the AssetBundles in the editor call Core::setEditorTargetPlatform before initCore()");
 			}
-			return AssetBundleMeta.getGeneratedAssetBundlesPath() + "/" + path;
+			return AssetBundleMeta.getGeneratedAssetBundlesPath() + "/" + targetPlatform;
 		}
 
 		protected String getStreamingAssetsABPath()
 		{
-			return Application.streamingAssetsPath + "/ab_data";
+			return Application.streamingAssetsPath + "/" + AssetBundleMeta.AB_DATA_PATH_NAME;
 		}
 
 		protected NComm.Platform getPlatform()

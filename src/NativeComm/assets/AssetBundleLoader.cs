@@ -42,7 +42,7 @@ namespace NativeComm.assets
 
 		private void loadOverrides()
 		{
-			BGTask.readStorage(Application.dataPath + "/asset_bundle_settings.json", false, (string) null, (string data) => {
+			BGTask.readStorage(Application.dataPath + "/asset_bundle_settings.json", false, null, (string data) => {
 				if(data == null || data.Length == 0)
 				{
 					return;
@@ -190,11 +190,11 @@ namespace NativeComm.assets
 				return bInfo;
 			}
 
-			Dictionary<String, AssetBundleMeta> matches = manifestInfo.getManifestMeta();
+			Dictionary<String, AssetBundleMeta> manifestMeta = manifestInfo.getManifestMeta();
 
 			List<AssetBundleMeta> list = null;
 			bool addToList = false;
-			foreach(AssetBundleMeta meta in matches.Values)
+			foreach(AssetBundleMeta meta in manifestMeta.Values)
 			{
 				if(meta.name != name)
 				{

@@ -46,7 +46,7 @@ namespace NativeComm.assets {
 		/// <summary>
 		/// Asset bundle async request used to load the manifest asset bundle into memory.
 		/// </summary>
-		private AssetBundleCreateRequest				bundleReq2				= null;
+		private AssetBundleCreateRequest				bundleCreateReq			= null;
 		
 		/// <summary>
 		/// Temporary cache of the loaded asset bundle.
@@ -175,14 +175,14 @@ namespace NativeComm.assets {
 				// note: mostly because loading via a text asset resource (which is what the build process does)
 				// is very wasteful since it has to save the memory to an asset to copy it into memory then
 				// load.  We only want to do this on actual device, not within the editor.
-				bundleReq2 = AssetBundle.LoadFromFileAsync( getGeneratedManifestBundlePath() );
+				bundleCreateReq = AssetBundle.LoadFromFileAsync( getGeneratedManifestBundlePath() );
 				// Returning here leaves bundleReq null, so checkLoad goes straight to its
-				// bundleReq2 stage and never takes the TextAsset path.
+				// bundleCreateReq stage and never takes the TextAsset path.
 				return;
 			}
 			
 			// only happens on non-editor platform...
-			bundleReq = Resources.LoadAsync<TextAsset>( "ab_manifest" );
+			bundleReq = Resources.LoadAsync<TextAsset>( AssetBundleMeta.MANIFEST_NAME );
 		}
 		
 		
@@ -200,7 +200,7 @@ namespace NativeComm.assets {
 				case Platform.Standalone:
 				case Platform.iOS:
 				default:
-					manifestMetaReq = Resources.LoadAsync<TextAsset>( "ab_manifest_meta" );
+					manifestMetaReq = Resources.LoadAsync<TextAsset>( AssetBundleMeta.MANIFEST_META_NAME );
 					addToQueue();
 					break;
 				
@@ -218,7 +218,7 @@ namespace NativeComm.assets {
 					// In this branch the result arrives through a callback, not a polled request.
 					// The loader is queued only after parsing succeeds, and on failure the load
 					// ends through setFinished without ever being queued.
-					getLoader().getCore().getMisc().loadAssetData( "ab_manifest_meta", true, delegate( object o ) {
+					getLoader().getCore().getMisc().loadAssetData( AssetBundleMeta.MANIFEST_META_NAME, true, delegate( object o ) {
 						string data = o as string;
 						if ( data == null || data.Length == 0 ) {
 							setFinished( null, new Exception( "Error loading manifest meta data via Misc.loadAssetData" ) ); 
@@ -272,7 +272,7 @@ namespace NativeComm.assets {
 				// Returning false means the load is still in progress; returning true means it has
 				// ended, either through setFinished or because no request is pending. The else-if
 				// chain follows the stage order, for example on Android: WWW metadata, then
-				// bundleReq, then bundleReq2, then manifestReq.
+				// bundleReq, then bundleCreateReq, then manifestReq.
 				if ( !wwwManifestMetaReq.isDone ) {
 					return false;
 				}
@@ -310,20 +310,20 @@ namespace NativeComm.assets {
 					return false;
 				}
 				
-				TextAsset metaBundle = manifestMetaReq.asset as TextAsset;
+				TextAsset metaAsset = manifestMetaReq.asset as TextAsset;
 				manifestMetaReq = null;
 				
 				// On this error path the code falls through to the final return true after
 				// setFinished has been called.
-				if ( metaBundle == null || metaBundle.text == null || metaBundle.text.Length == 0 ) {
+				if ( metaAsset == null || metaAsset.text == null || metaAsset.text.Length == 0 ) {
 					setFinished( null, new Exception( "Error loading manifest meta data" ) ); 
-					if ( metaBundle != null ) {
-						Resources.UnloadAsset( metaBundle );
+					if ( metaAsset != null ) {
+						Resources.UnloadAsset( metaAsset );
 					}
 				}
 				else {
 					try {
-						Dictionary<string,object> dict = JSON.Instance.Parse( metaBundle.text ) as Dictionary<string,object>;
+						Dictionary<string,object> dict = JSON.Instance.Parse( metaAsset.text ) as Dictionary<string,object>;
 						parseManifestMeta( dict );
 						startManifestLoad();
 						return false;
@@ -335,7 +335,7 @@ namespace NativeComm.assets {
 					finally {
 						// The finally block releases the TextAsset on every path, including after
 						// the successful return false.
-						Resources.UnloadAsset( metaBundle );
+						Resources.UnloadAsset( metaAsset );
 					}
 				}
 			}
@@ -354,21 +354,21 @@ namespace NativeComm.assets {
 					}
 				}
 				else {
-					bundleReq2 = AssetBundle.LoadFromMemoryAsync( bundleAsset.bytes );
+					bundleCreateReq = AssetBundle.LoadFromMemoryAsync( bundleAsset.bytes );
 					Resources.UnloadAsset( bundleAsset );
 					return false;
 				}
 			}
 			
 			// load bundle data into memory from either the resource or file from disk epending on platform...
-			else if ( bundleReq2 != null ) {
-				if ( !bundleReq2.isDone ) {
+			else if ( bundleCreateReq != null ) {
+				if ( !bundleCreateReq.isDone ) {
 					return false;
 				}
 				// The bundle is kept in tmpBundle across polls because the manifestReq stage needs
 				// it, either to unload it on failure or to hand it to setFinished.
-				tmpBundle = bundleReq2.assetBundle;
-				bundleReq2 = null;
+				tmpBundle = bundleCreateReq.assetBundle;
+				bundleCreateReq = null;
 				if ( tmpBundle == null ) {
 					setFinished( null, new Exception( "Error loading manifest bundle" ) );
 				}
@@ -469,7 +469,7 @@ namespace NativeComm.assets {
 				// "ltype" is required, and the indexer throws KeyNotFoundException without it. The
 				// patch flag only checks that the key exists, so "patch": false still gives true.
 				// A repeated full name overwrites the earlier entry.
-				AssetBundleMeta meta = new AssetBundleMeta( ent.Key, (string)entValue["ltype"], entValue.ContainsKey("patch"), crc, bucket );
+				AssetBundleMeta meta = new AssetBundleMeta( ent.Key, (string)entValue[AssetBundleMeta.LOAD_TYPE_KEY], entValue.ContainsKey(AssetBundleMeta.LOAD_PATCH_KEY), crc, bucket );
 				manifestMeta[meta.fullName] = meta;
 			}
 		}
@@ -483,7 +483,7 @@ namespace NativeComm.assets {
 			// URL and quality tag are left unset.
 			manifestMeta = new Dictionary<string,AssetBundleMeta>();
 			foreach ( string bundleFullPath in manifest.GetAllAssetBundles() ) {
-				AssetBundleMeta meta = new AssetBundleMeta( bundleFullPath, "i", false, 0, null );
+				AssetBundleMeta meta = new AssetBundleMeta( bundleFullPath, AssetBundleMeta.LOAD_TYPE_INTERNAL, false, 0, null );
 				manifestMeta[meta.fullName] = meta;
 			}
 		}
@@ -493,7 +493,7 @@ namespace NativeComm.assets {
 		/// Returns the path to manifest meta data when on Android...
 		/// </summary>
 		private string getManifestMetaPathInStreamingAssets() {
-			return ( getStreamingAssetsABPath() + "/ab_manifest_meta.json" );
+			return ( getStreamingAssetsABPath() + "/" + AssetBundleMeta.MANIFEST_META_NAME + ".json" );
 		}
 	}
 }

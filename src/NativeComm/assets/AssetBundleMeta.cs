@@ -58,21 +58,21 @@ namespace NativeComm.assets
 		{
 			get
 			{
-				string newHash = hash != null ? name + "_" + hash : name;
+				string nameWithHash = hash != null ? name + "_" + hash : name;
 
 				if(variant != null) {
 					if(lang != null)
 					{
 						if(country != null)
 						{
-							return newHash + "." + variant + "-" + lang + "_" + country;
+							return nameWithHash + "." + variant + "-" + lang + "_" + country;
 						}
-						return newHash + "." + variant + "-" + lang;
+						return nameWithHash + "." + variant + "-" + lang;
 					}
-					return newHash + "." + variant;
+					return nameWithHash + "." + variant;
 				}
 				
-				return newHash;
+				return nameWithHash;
 			}
 		}
 
@@ -103,20 +103,20 @@ namespace NativeComm.assets
 
 		public AssetBundleMeta(string bundleName)
 		{
-			string[] bundleInfo;
-			bundleInfo = bundleName.Split(new char[] { '.' });
+			string[] parts;
+			parts = bundleName.Split(new char[] { '.' });
 
 			string bundleNameData;
 			string variantsData = null;
 
-			if(bundleInfo.Length > 2)
+			if(parts.Length > 2)
 			{
 				throw new Exception("Could not parse bundle name. Must have 1 dot only in: " + bundleName);
 			}
-			else if(bundleInfo.Length == 2)
+			else if(parts.Length == 2)
 			{
-				bundleNameData = bundleInfo[0];
-				variantsData = bundleInfo[1];
+				bundleNameData = parts[0];
+				variantsData = parts[1];
 			}
 			else
 			{
@@ -149,14 +149,14 @@ namespace NativeComm.assets
 			}
 
 			// variants
-			bundleInfo = variantsData.Split(new char[] { '-' });
-			if(bundleInfo.Length != 2)
+			parts = variantsData.Split(new char[] { '-' });
+			if(parts.Length != 2)
 			{
 				variant = variantsData;
 				return;
 			}
 
-			string[] langAndCountry = bundleInfo[1].Split(new char[] { '_' });
+			string[] langAndCountry = parts[1].Split(new char[] { '_' });
 
 			if(langAndCountry.Length > 2)
 			{
@@ -170,7 +170,7 @@ namespace NativeComm.assets
 				return;
 			}
 
-			variant = bundleInfo[0];
+			variant = parts[0];
 			lang = langAndCountry[0];
 			if(langAndCountry.Length == 2)
 			{
