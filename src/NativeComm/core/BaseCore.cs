@@ -551,7 +551,7 @@ namespace NativeComm.core {
 				case NComm.Platform.WSA:
 					return GameService.XBox;
 				case NComm.Platform.Android:
-					if(getGamesVariant() == 1) {
+					if(getGamesVariant() == Misc.PLATFORM_VARIANT_PLAY) {
 						return GameService.Play;
 					}
 					if(isVariantAmazon(gamesVariant)) {
@@ -560,9 +560,9 @@ namespace NativeComm.core {
 					break;
 				case NComm.Platform.ThirdParty:
 					switch(getStoreVariant()) {
-					case 4:
+					case Misc.PLATFORM_VARIANT_FACEBOOK:
 						return GameService.Facebook;
-					case 5:
+					case Misc.PLATFORM_VARIANT_SAMSUNG:
 						return GameService.Samsung;
 					}
 					break;
@@ -643,7 +643,7 @@ namespace NativeComm.core {
             switch(getPlatform()) {
             case NComm.Platform.iOS:
             case NComm.Platform.OSX:
-                photoSize = 0;
+                photoSize = GameLib.PHOTO_SIZE_NONE;
                 break;
             }
 			gameServicesPhotoSize = photoSize;
@@ -651,9 +651,8 @@ namespace NativeComm.core {
 		}
 
 		public bool mustShowQuitButton() {
-			NComm.Platform p = getPlatform();
 			// Only WSA desktop, meaning not a phone, needs an on-screen quit button.
-			if(p == NComm.Platform.WSA && !WSA.isRunningOnPhone()) {
+			if(getPlatform() == NComm.Platform.WSA && !WSA.isRunningOnPhone()) {
 				return true;
 			}
 			return false;
@@ -774,10 +773,9 @@ namespace NativeComm.core {
 		}
 
 		public bool isPlatformConsole() {
-			NComm.Platform p = getPlatform();
 			// WSA asks the platform layer at run time; every other platform uses Unity's console
 			// flag captured in the constructor.
-			if(p == NComm.Platform.WSA) {
+			if(getPlatform() == NComm.Platform.WSA) {
 				return WSA.isConsole();
 			}
 			return isConsole;
@@ -807,7 +805,7 @@ namespace NativeComm.core {
 				}
 				break;
 			case NComm.Platform.ThirdParty:
-				if(storeVariant == 4) {
+				if(storeVariant == Misc.PLATFORM_VARIANT_FACEBOOK) {
 					return true;
 				}
 				break;
@@ -816,7 +814,7 @@ namespace NativeComm.core {
 		}
 
 		public bool isPlatformFacebook() {
-			return getPlatform() == NComm.Platform.ThirdParty && getGamesVariant() == 4;
+			return getPlatform() == NComm.Platform.ThirdParty && getGamesVariant() == Misc.PLATFORM_VARIANT_FACEBOOK;
 		}
 
 		protected virtual void onSetWatchOrientation() {
@@ -882,7 +880,7 @@ namespace NativeComm.core {
 		protected bool isVariantAmazon(int variant) {
 			// Only variant 2 on Android counts as Amazon; the same number on another platform
 			// returns false.
-			if(getPlatform() == NComm.Platform.Android && variant == 2) {
+			if(getPlatform() == NComm.Platform.Android && variant == Misc.PLATFORM_VARIANT_AMAZON) {
 				return true;
 			}
 			return false;
@@ -1133,13 +1131,13 @@ namespace NativeComm.core {
 				// transaction, unmapped states included, is then finished so the store does not
 				// deliver it again.
 				switch(st.state) {
-				case 1:
+				case StoreTransaction.STATE_OK:
 					onInAppCallback(true, st.productId, false);
 					break;
-				case 3:
+				case StoreTransaction.STATE_RESTORED:
 					onInAppCallback(true, st.productId, true);
 					break;
-				case 2:
+				case StoreTransaction.STATE_ERROR:
 					onInAppCallback(false, st.productId, false);
 					break;
 				}
@@ -1208,13 +1206,13 @@ namespace NativeComm.core {
 			// including logins started by authenticateUser and logoutUser.
 			gLib.initLogin(delegate(int lgst, bool forcedSign, UserInfo oldUser, bool userInitiated) {
 				switch(lgst) {
-				case 1:
+				case GameLib.OK:
 					// A successful sign-in also uses up the one-time flag, so a later sign-out
 					// does not trigger an automatic login.
 					checkInitialGamesServicesLogin();
 					lastLoginStatus = LoginStatus.Signed;
 					break;
-				case 3:
+				case GameLib.LOGIN_NO:
 					lastLoginStatus = LoginStatus.NotSigned;
 					// On the first-ever NotSigned result, an automatic login is started and the
 					// rest is skipped. The cloud-storage load then waits for the result of that
@@ -1224,7 +1222,7 @@ namespace NativeComm.core {
 						return;
 					}
 					break;
-				case 2:
+				case GameLib.ERROR:
 					lastLoginStatus = LoginStatus.Error;
 					break;
 				}
@@ -1246,7 +1244,7 @@ namespace NativeComm.core {
 					if(achievements == null || achievementsUserId != uId) {
 						achievements = null;
 						achievementsUserId = null;
-						initGamesLogin2(false);
+						onGamesServicesSignedIn(false);
 						getGameLib().loadAchievements(delegate(List<Achievement> list) {
 							UserInfo user = gLib.getUserInfo();
 							// If the user changed or signed out while loading, the result is
@@ -1261,10 +1259,10 @@ namespace NativeComm.core {
 									achievements[a.id] = a;
 								}
 							}
-							initGamesLogin2(true);
+							onGamesServicesSignedIn(true);
 						}, false, 0);
 					} else {
-						initGamesLogin2(true);
+						onGamesServicesSignedIn(true);
 					}
 				} else {
 					achievements = null;
@@ -1293,7 +1291,7 @@ namespace NativeComm.core {
 			}, photoSize);
 		}
 
-		private void initGamesLogin2(bool checkLeaderboardsAndAchievements) {
+		private void onGamesServicesSignedIn(bool checkLeaderboardsAndAchievements) {
 			onGSLoginStatus(LoginStatus.Signed, !checkLeaderboardsAndAchievements);
 			if(checkLeaderboardsAndAchievements) {
 				// The pending requests are copied and cleared first, because showScores and
@@ -1338,7 +1336,7 @@ namespace NativeComm.core {
 					}
 					break;
 				case NComm.Platform.ThirdParty:
-					if(storeVariant == 4) { //facebook
+					if(storeVariant == Misc.PLATFORM_VARIANT_FACEBOOK) {
 						useCb = true;
 					}
 					break;
@@ -1382,7 +1380,7 @@ namespace NativeComm.core {
 				// callback.
 				switch(getPlatform()) {
 				case NComm.Platform.ThirdParty:
-					if(storeVariant == 4) { //facebook
+					if(storeVariant == Misc.PLATFORM_VARIANT_FACEBOOK) {
 						useCb = true;
 					}
 					break;
@@ -1418,16 +1416,16 @@ namespace NativeComm.core {
 			}
 		}
 
-		public void getAchievements(Action<UserInfo, List<Achievement>> achievements, Action<string, byte[]> achievementsImagesCB) {
+		public void getAchievements(Action<UserInfo, List<Achievement>> achievementsCB, Action<string, byte[]> achievementsImagesCB) {
 			if(isLoggedInGameServices()) {
 				getGameLib().getAchievements(delegate(List<Achievement> list) {
 					// Login is checked again when the list arrives; if the user signed out
 					// meanwhile, the caller gets nulls and any image downloads still running are
 					// cancelled.
 					if(isLoggedInGameServices()) {
-						achievements(getGameLib().getUserInfo(), list);
+						achievementsCB(getGameLib().getUserInfo(), list);
 					} else {
-						achievements(null, null);
+						achievementsCB(null, null);
 						cancelGetAchievementsImages();
 					}
 				}, achievementsImagesCB);
@@ -1468,12 +1466,12 @@ namespace NativeComm.core {
 			if(hasGameServices()) {
 				switch(getPlatform()) {
 				case NComm.Platform.Android:
-					if(getGamesVariant() == 1) {
+					if(getGamesVariant() == Misc.PLATFORM_VARIANT_PLAY) {
 						return true;
 					}
 					break;
 				case NComm.Platform.ThirdParty:
-					if(storeVariant == 4) { //Facebook
+					if(storeVariant == Misc.PLATFORM_VARIANT_FACEBOOK) {
 						return true;
 					}
 					break;
@@ -1626,39 +1624,37 @@ namespace NativeComm.core {
 		}
 
 		protected MarketInfo getMarketInfo(string protocol, string iOSId, string OSXId, string androidId, string fbId, string fbNamespace, string tizenId, string uwpMarketId) {
-			NComm.Platform p = platform;
 			// iOS and OSX use store type 1 with their own ids. Android chooses the store type from
 			// storeVariant: 2 gives 3, 5 gives 7 and anything else gives 2. WSA uses 5, ThirdParty
 			// with store variant 4 uses 6, and Tizen uses 9 with the Android and Tizen ids.
-			switch(p) {
+			switch(platform) {
 			case NComm.Platform.iOS:
-				return new MarketInfo(1, protocol, iOSId);
+				return new MarketInfo(MarketInfo.STORE_APPLE, protocol, iOSId);
 			case NComm.Platform.OSX:
-				return new MarketInfo(1, protocol, OSXId);
+				return new MarketInfo(MarketInfo.STORE_APPLE, protocol, OSXId);
 			case NComm.Platform.Android:
-				int betterPackage;
+				int marketType;
 				switch(storeVariant) {
-				case 2:
-					betterPackage = 3;
+				case Misc.PLATFORM_VARIANT_AMAZON:
+					marketType = MarketInfo.STORE_AMAZON;
 					break;
-				case 5:
-					betterPackage = 7;
+				case Misc.PLATFORM_VARIANT_SAMSUNG:
+					marketType = MarketInfo.STORE_SAMSUNG;
 					break;
 				default:
-					betterPackage = 2;
+					marketType = MarketInfo.STORE_PLAY;
 					break;
 				}
-				return new MarketInfo(betterPackage, androidId);
+				return new MarketInfo(marketType, androidId);
 			case NComm.Platform.WSA:
-				return new MarketInfo(5, protocol, uwpMarketId);
+				return new MarketInfo(MarketInfo.STORE_WSA, protocol, uwpMarketId);
 			case NComm.Platform.ThirdParty:
-				int v = getStoreVariant();
-				if(v == 4) {
-					return new MarketInfo(6, fbId, fbNamespace);
+				if(getStoreVariant() == Misc.PLATFORM_VARIANT_FACEBOOK) {
+					return new MarketInfo(MarketInfo.STORE_FB, fbId, fbNamespace);
 				}
 				break;
 			case NComm.Platform.Tizen:
-				return new MarketInfo(9, androidId, tizenId);
+				return new MarketInfo(MarketInfo.STORE_TIZEN, androidId, tizenId);
 			}
 			// Reached for Other and for ThirdParty store variants other than 4.
 			throw new Exception("Unknown platform");
