@@ -35,7 +35,7 @@ namespace NativeComm.components.gamelib
 				}
 				else if (o is long)
 				{
-					percent = percent = Convert.ToDouble((long)o);
+					percent = Convert.ToDouble((long)o);
 				}
 				else
 				{

@@ -28,20 +28,20 @@ namespace NativeComm.components.gamelib
 		{
 			gameId = (string)match["i"];
 			List<object> l = (List<object>)match["p"];
-			int l1 = l.Count;
-			if (maxPlayers > 0 && l1 > maxPlayers)
+			int participantCount = l.Count;
+			if (maxPlayers > 0 && participantCount > maxPlayers)
 			{
-				l1 = maxPlayers;
+				participantCount = maxPlayers;
 			}
-			if (minPlayers > 0 && l1 < minPlayers)
+			if (minPlayers > 0 && participantCount < minPlayers)
 			{
-				l1 = minPlayers;
+				participantCount = minPlayers;
 			}
-			participants = new TBParticipantInfo[l1];
-			int l2 = l.Count;
-			for (int i = 0; i < l1; i++)
+			participants = new TBParticipantInfo[participantCount];
+			int receivedCount = l.Count;
+			for (int i = 0; i < participantCount; i++)
 			{
-				if (i < l2)
+				if (i < receivedCount)
 				{
 					participants[i] = new TBParticipantInfo((Dictionary<string, object>)l[i]);
 				}
