@@ -41,39 +41,35 @@ namespace NativeComm.fb
 			int[] counts = new int[3]; // index #0 -> count, index #1 -> total, index #2 -> result
 			var completedRequests = new List<string>();
 
-			using (var enumerator = getReqStorage().GetEnumerator()) {
-				while (enumerator.MoveNext()) {
-					KeyValuePair<string, object> reqData = enumerator.Current;
+			foreach (KeyValuePair<string, object> reqData in getReqStorage()) {
+				if (isReqCompletedCB(reqData.Key)) {
+					counts[1]++;
 
-					if (isReqCompletedCB(reqData.Key)) {
-						counts[1]++;
-
-						List<object> list = (List<object>)reqData.Value;
-						int len = list.Count;
-						string[] users = new string[len];
-						for (int i = 0; i < len; i++) {
-							users[i] = (string) list[i];
-						}
-
-						completeRequestForUsers(reqData.Key, string.Join(",", users), (state) => {
-							counts[0]++;
-
-							if (state) {
-								completedRequests.Add(reqData.Key);
-								counts[2] = 1;
-
-								getReqStorage().Remove(reqData.Key);
-							}
-								
-							if (counts[0] == counts[1] && counts[2] == 1) {
-								foreach (string key in completedRequests) {
-									onReqTargetReachedGiveLocalPrice?.Invoke(key);
-								}
-
-								st.commit();
-							}
-						});
+					List<object> list = (List<object>)reqData.Value;
+					int len = list.Count;
+					string[] users = new string[len];
+					for (int i = 0; i < len; i++) {
+						users[i] = (string) list[i];
 					}
+
+					completeRequestForUsers(reqData.Key, string.Join(",", users), (state) => {
+						counts[0]++;
+
+						if (state) {
+							completedRequests.Add(reqData.Key);
+							counts[2] = 1;
+
+							getReqStorage().Remove(reqData.Key);
+						}
+							
+						if (counts[0] == counts[1] && counts[2] == 1) {
+							foreach (string key in completedRequests) {
+								onReqTargetReachedGiveLocalPrice?.Invoke(key);
+							}
+
+							st.commit();
+						}
+					});
 				}
 			}
 		}
@@ -159,8 +155,8 @@ namespace NativeComm.fb
 			if (newReqList.Count > 0) {
 				bool dirty = false;
 				foreach (KeyValuePair<string, List<FBRequestData>> reqPair in newReqList) {
-					foreach (FBRequestData userPair in reqPair.Value) {
-						if (saveReqData(reqPair.Key, userPair.fromId)) {
+					foreach (FBRequestData userReq in reqPair.Value) {
+						if (saveReqData(reqPair.Key, userReq.fromId)) {
 							dirty = true;
 						}
 					}

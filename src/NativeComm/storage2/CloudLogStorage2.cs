@@ -40,7 +40,7 @@ namespace NativeComm.storage2
 		protected override void onDataPreCommit()
 		{
 			base.onDataPreCommit();
-			int yesterday = getCurrentTime() - SEVEN_DAYS;
+			int weekAgo = getCurrentTime() - SEVEN_DAYS;
 			
 			foreach (int item in changes.Keys)
 			{
@@ -51,7 +51,7 @@ namespace NativeComm.storage2
 				for (int i = 1; i < len; len--)
 				{
 					var _item = tData[i];
-					if (_item.getTime() > yesterday)
+					if (_item.getTime() > weekAgo)
 					{
 						break;
 					}
@@ -144,11 +144,11 @@ namespace NativeComm.storage2
 			return false;
 		}
 		
-		private static int readInt(byte[] a, int index)
+		private static int readInt(byte[] bytes, int index)
 		{
 			if (!BitConverter.IsLittleEndian)
-				Array.Reverse (a, index, 4);
-			return BitConverter.ToInt32 (a, index);
+				Array.Reverse (bytes, index, 4);
+			return BitConverter.ToInt32 (bytes, index);
 		}
 		
 		public void setOnDataUpdatedConflictCallback(Action<bool> dataChangedCB, Action<CloudLogStorage2, Dictionary<string, object>> dataConflictCB)
@@ -239,9 +239,9 @@ namespace NativeComm.storage2
 								tList2 = tdata;
 							}
 
-							Dictionary<int, bool> a1 = new Dictionary<int, bool>();
+							Dictionary<int, bool> knownTimes = new Dictionary<int, bool>();
 							foreach(var v1 in tList1) {
-								a1[v1.getTime()] = true;
+								knownTimes[v1.getTime()] = true;
 							}
 
 							int refTime = tList1[0].getTime();
@@ -249,7 +249,7 @@ namespace NativeComm.storage2
 							bool foundItem = false;
 							foreach(var v2 in tList2) {
 								//garantee the ref date is not included ...
-								if(v2.getTime() > refTime && !a1.ContainsKey(v2.getTime())) {
+								if(v2.getTime() > refTime && !knownTimes.ContainsKey(v2.getTime())) {
 									tList1.Add(v2);
 									foundItem = true;
 								}
@@ -262,19 +262,19 @@ namespace NativeComm.storage2
 								tList1.Insert(0, refItem);
 							}
 
-							int nFV = tList1.Count, nLFV = 0;
-							for(int k = 0; k < nFV; k++) {
-								nLFV += tList1[k].getValue();
+							int count = tList1.Count, newFinalValue = 0;
+							for(int k = 0; k < count; k++) {
+								newFinalValue += tList1[k].getValue();
 							}
 
-							if(nLFV < 0) {
-								tList1.Add(new TransactionData(getCurrentTime(), nLFV*-1));
-								nLFV = 0;
+							if(newFinalValue < 0) {
+								tList1.Add(new TransactionData(getCurrentTime(), newFinalValue*-1));
+								newFinalValue = 0;
 							}
 
 							//now apply new data to our stored value !
 							tItems[item] = tList1;
-							finalValues[item] = nLFV;
+							finalValues[item] = newFinalValue;
 							changes[item] = true;
 						}
 						else {
@@ -288,8 +288,8 @@ namespace NativeComm.storage2
 
 			//now, send the new merged data back to storage ...
 			if(dataConflictCB != null) {
-				foreach(var ex in removeKeys) {
-					newData.Remove(ex);
+				foreach(var key in removeKeys) {
+					newData.Remove(key);
 				}
 				dataConflictCB(this, newData);
 			}

@@ -243,13 +243,13 @@ namespace NativeComm.storage2 {
             if (storagesCnt > 0){
                 // The count and the total are kept in an array so the shared delegate can raise
                 // the count. cb runs once, when the last store reports that it has loaded.
-                int[] arr = {
+                int[] loadCounts = {
                     0,
                     storagesCnt
                 };
                 Action acb = delegate {
-                    ++arr[0];
-                    if (arr[0] == arr[1]){
+                    ++loadCounts[0];
+                    if (loadCounts[0] == loadCounts[1]){
                         cb();
                     }
                 };
@@ -538,9 +538,9 @@ namespace NativeComm.storage2 {
                     deepCopyDict(od, dc);
                 } else if (o.Value is List<object>){
                     List<object> ol = (List<object>)o.Value;
-                    List<object> ax = new List<object>(ol.Count);
-                    dp[o.Key] = ax;
-                    deepCopyList(ol, ax);
+                    List<object> lc = new List<object>(ol.Count);
+                    dp[o.Key] = lc;
+                    deepCopyList(ol, lc);
                 } else {
                     dp[o.Key] = o.Value;
                 }
@@ -560,9 +560,9 @@ namespace NativeComm.storage2 {
                     deepCopyDict(od, dc);
                 } else if (o is List<object>){
                     List<object> ol = (List<object>)o;
-                    List<object> ax = new List<object>(ol.Count);
-                    dd.Add(ax);
-                    deepCopyList(ol, ax);
+                    List<object> lc = new List<object>(ol.Count);
+                    dd.Add(lc);
+                    deepCopyList(ol, lc);
                 } else {
                     dd.Add(o);
                 }

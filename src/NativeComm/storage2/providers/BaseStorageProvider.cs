@@ -14,7 +14,7 @@ namespace NativeComm.storage2.providers
 		private bool mainUserWasSet;
 		private string name;
 
-		public virtual void init (BaseCore misc, Action<string, UserInfo> onDataUpdatedCB, string name)
+		public virtual void init (BaseCore core, Action<string, UserInfo> onDataUpdatedCB, string name)
 		{
 			this.onDataUpdatedCB = onDataUpdatedCB;
 			this.name = name;

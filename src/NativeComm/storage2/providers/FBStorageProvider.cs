@@ -175,12 +175,12 @@ namespace NativeComm.storage2.providers
 				onRequestsCompleted ((string)data ["r"]);
 			}
 
-			string sData = null;
+			string serverData = null;
 			if (data.TryGetValue ("d", out o) && o is string) { // DO NOT ALTER
-				sData = (string)o;
+				serverData = (string)o;
 			}
 
-			onServerDataLoaded (ver, sData);
+			onServerDataLoaded (ver, serverData);
 		}
 
 		private void onServerDataLoaded (int ver, string data)
