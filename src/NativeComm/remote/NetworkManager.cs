@@ -11,13 +11,13 @@ namespace NativeComm.remote
 
 		public static void connect(IPAddress ipAddress, int port, int timeout, Action<Socket> onClientConnected, Action<Exception> onError)
 		{
-			IPEndPoint localEndPoint=new IPEndPoint(ipAddress,port);
+			IPEndPoint remoteEndPoint=new IPEndPoint(ipAddress,port);
 			Socket s=new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 			bool connected=false;
 			BGTask.Run(() => {
 				using(s)
 				{
-					startConnection(s,localEndPoint,onClientConnected,onError,out connected);
+					startConnection(s,remoteEndPoint,onClientConnected,onError,out connected);
 				}
 			});
 			BGTask.Run(() => {
@@ -59,11 +59,11 @@ namespace NativeComm.remote
 			s.Close();
 		}
 
-		static void startConnection(Socket s,IPEndPoint localEndPoint,Action<Socket> onClientConnected,Action<Exception> onError,out bool connected)
+		static void startConnection(Socket s,IPEndPoint remoteEndPoint,Action<Socket> onClientConnected,Action<Exception> onError,out bool connected)
 		{
 			try
 			{
-				s.Connect(localEndPoint);
+				s.Connect(remoteEndPoint);
 			}
 			catch(Exception ex)
 			{
