@@ -35,8 +35,7 @@ public class ConnectedUI: MonoBehaviour
 
 	public void SetAvatarData(string ide)
 	{
-		var tx = GameController.instance.GetAvatarByPlayerNameIDE(ide);
-		avatarUI.texture = tx;
+		avatarUI.texture = GameController.instance.GetAvatarByPlayerNameIDE(ide);
 
 		avatarPreloader.gameObject.SetActive(false);
 		avatarUI.gameObject.SetActive(true);

@@ -97,7 +97,7 @@ public class GameController : MonoBehaviour
 	// an input not yet given takes a free seat of the arena; null when there is none
 	public Player JoinPlayer(InputHelper.InputDeviceTypes type, string inputId)
 	{
-		var p = Array.Find(arena.players, a => !players.ps.Contains(a));
+		var p = Array.Find(arena.players, seat => !players.ps.Contains(seat));
 		if (p == null || GlobalController.instance.inputIds.Contains(inputId))
 		{
 			return null;

@@ -32,8 +32,8 @@ public class GlobalController : MonoBehaviour
 	static bool IsInHand()
 	{
 		var core = elnebex.GCore.get();
-		var p = core.getPlatform();
-		return (p == NComm.Platform.iOS || p == NComm.Platform.Android) && !core.isPlatformTV();
+		var platform = core.getPlatform();
+		return (platform == NComm.Platform.iOS || platform == NComm.Platform.Android) && !core.isPlatformTV();
 	}
 
 	// a big screen hosts; so does a tablet

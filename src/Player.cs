@@ -244,11 +244,11 @@ public class Player : MonoBehaviour
 		}
 	}
 
-	public static void ResetAnimator(Animator a)
+	public static void ResetAnimator(Animator anim)
 	{
-		a.Play("Default");
-		a.Play("Default", 1);
-		a.Update(0f);
+		anim.Play("Default");
+		anim.Play("Default", 1);
+		anim.Update(0f);
 	}
 
 	private void SetAnimState(string state)
@@ -295,9 +295,9 @@ public class Player : MonoBehaviour
 
 	void ShowOthers(bool isVisible)
 	{
-		foreach (Transform transform in others)
+		foreach (Transform other in others)
 		{
-			transform.gameObject.SetActive(isVisible);
+			other.gameObject.SetActive(isVisible);
 		}
 	}
 

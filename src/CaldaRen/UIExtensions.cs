@@ -168,9 +168,9 @@ public class UIExtensions : MonoBehaviour, IUIExtensions
 	        break;
 
 	    case "TryAgain":
-        	var cs1 = uiCtr.current;
-        	cs1.prevousScreenID = ScreenID.MainHome;
-        	cs1.Hide(true);
+        	var current = uiCtr.current;
+        	current.prevousScreenID = ScreenID.MainHome;
+        	current.Hide(true);
 	        break;
 
 	    // close the application
@@ -288,7 +288,7 @@ public class UIExtensions : MonoBehaviour, IUIExtensions
 	        res = GlobalController.instance.musicOn;
 	        break;
 	    case "SfxOn":
-	        res = (GlobalController.instance.sfxOn);
+	        res = GlobalController.instance.sfxOn;
 	        break;
 	    default:
 	        Debug.LogWarningFormat("Unhandled button {0} on screen {1}", sender, sid);
