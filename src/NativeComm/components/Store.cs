@@ -35,18 +35,18 @@ namespace NativeComm.components
 
 		public void openStorePage(MarketInfo info, bool openInEmbeddedWindow, bool openAppIfInstalled)
 		{
-			Dictionary<String, Object> data = new Dictionary<String, Object>();
-			info.export(data);
-			send(STORE_PAGE, 0, openAppIfInstalled ? 1 : 0, openInEmbeddedWindow ? 1 : 0, data);
+			Dictionary<String, Object> pkgToUri = new Dictionary<String, Object>();
+			info.export(pkgToUri);
+			send(STORE_PAGE, 0, openAppIfInstalled ? 1 : 0, openInEmbeddedWindow ? 1 : 0, pkgToUri);
 		}
 
-		public void initListener(Action<StoreTransaction> listener, Action<StoreProduct> onOutProductCB)
+		public void initListener(Action<StoreTransaction> onl, Action<StoreProduct> onOutProductCB)
 		{
 			if (onListener != null)
 			{
 				throw new Exception("Store listener already initialized");
 			}
-			onListener = listener;
+			onListener = onl;
 			this.onOutProductCB = onOutProductCB;
 			send(STORE_INIT, 0);
 		}
@@ -103,14 +103,14 @@ namespace NativeComm.components
 
 		public void getStoreAvailability(Action<bool> av)
 		{
-			int reqId = addCallbacks(av);
-			send(STORE_AVAILABLE, reqId);
+			int ca = addCallbacks(av);
+			send(STORE_AVAILABLE, ca);
 		}
 
 		public void getAPIAvailability(Action<bool> av)
 		{
-			int reqId = addCallbacks(av);
-			send(STORE_API_AVAILABLE, reqId);
+			int ca = addCallbacks(av);
+			send(STORE_API_AVAILABLE, ca);
 		}
 
 
@@ -119,11 +119,11 @@ namespace NativeComm.components
 			Dictionary<String, Object> args = new Dictionary<String, Object>();
 			List<object> l = new List<object>();
 			args["l"] = l;
-			foreach(StoreProductRequestInfo requestInfo in sp)
+			foreach(StoreProductRequestInfo sp2 in sp)
 			{
 				Dictionary<String, Object> a = new Dictionary<String, Object>();
-				a["i"] = requestInfo.productId;
-				a["t"] = requestInfo.type;
+				a["i"] = sp2.productId;
+				a["t"] = sp2.type;
 				l.Add(a);
 			}
 			int req = addCallbacks(onSuccess, onError);
@@ -156,11 +156,11 @@ namespace NativeComm.components
 			}
 		}
 
-		void onOutProduct(Dictionary<String, Object> data)
+		void onOutProduct(Dictionary<String, Object> onOutProduct)
 		{
 			if (this.onOutProductCB != null)
 			{
-				this.onOutProductCB(new StoreProduct(data));
+				this.onOutProductCB(new StoreProduct(onOutProduct));
 			}
 		}
 
@@ -194,13 +194,13 @@ namespace NativeComm.components
 			{
 				Action<List<StoreProduct>> a = getCallback<Action<List<StoreProduct>>>(reqId);
 				List<Object> products = (List<Object>)data["l"];
-				List<StoreProduct> storeProducts = new List<StoreProduct>(products.Count);
+				List<StoreProduct> products2 = new List<StoreProduct>(products.Count);
 				foreach(Object o in products)
 				{
 					StoreProduct sp = new StoreProduct((Dictionary<String, Object>)o);
-					storeProducts.Add(sp);
+					products2.Add(sp);
 				}
-				a(storeProducts);
+				a(products2);
 			}
 			else
 			{

@@ -1131,13 +1131,13 @@ namespace NativeComm.core {
 				// transaction, unmapped states included, is then finished so the store does not
 				// deliver it again.
 				switch(st.state) {
-				case StoreTransaction.STATE_OK:
+				case 1:
 					onInAppCallback(true, st.productId, false);
 					break;
-				case StoreTransaction.STATE_RESTORED:
+				case 3:
 					onInAppCallback(true, st.productId, true);
 					break;
-				case StoreTransaction.STATE_ERROR:
+				case 2:
 					onInAppCallback(false, st.productId, false);
 					break;
 				}
